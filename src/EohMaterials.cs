@@ -1,0 +1,6 @@
+using System; using System.Collections.Generic; using UnityEngine;
+namespace Diavolo { public sealed class EohMaterials { readonly List<Material> owned=new List<Material>(); bool contrast;
+public void Apply(GameObject visual,Shader shader){if(!shader||!shader.isSupported)throw new InvalidOperationException("Diavolo model shader is missing or unsupported."); foreach(var renderer in visual.GetComponentsInChildren<Renderer>(true)){var materials=renderer.sharedMaterials; for(int i=0;i<materials.Length;i++){var original=materials[i]; var material=new Material(shader){name="Diavolo owned surface",mainTexture=original?original.mainTexture:null}; material.SetColor("_Color",Color.white); owned.Add(material); materials[i]=material;} renderer.sharedMaterials=materials;}}
+public void LegsOnly(bool active,float height){foreach(var material in owned)if(material){material.SetFloat("_LegsOnly",active?1f:0f);material.SetFloat("_LegHeight",height);}}
+public void SetErasureContrast(bool enabled){if(contrast==enabled)return; contrast=enabled; foreach(var material in owned)if(material)material.SetFloat("_ErasureContrast",enabled?1f:0f);}
+public void Dispose(bool immediate=false){foreach(var material in owned)if(material){if(immediate)UnityEngine.Object.DestroyImmediate(material);else UnityEngine.Object.Destroy(material);} owned.Clear();}}}
