@@ -22,7 +22,6 @@ using R2API.Networking;
 using R2API.Networking.Interfaces;
 using Object = UnityEngine.Object;
 using UnityEngine.AddressableAssets;
-using Fadeout;
 using UnityEngine.UI;
 using UnityEngine.Rendering;
 

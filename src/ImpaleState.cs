@@ -269,6 +269,10 @@ namespace Diavolo
                 if (body && !body.isKinematic)
                     body.velocity = launchVelocity;
             }
+            // A charged hit that did not launch its target (it was grounded) crumples it.
+            if (Charged && launchVelocity == Vector3.zero && launchTarget.healthComponent.alive)
+                EntityStateMachine.FindByCustomName(launchTarget.gameObject, "Body")
+                    ?.SetInterruptState(new CrumpleState(), InterruptPriority.Pain);
             launchTarget = null;
         }
 

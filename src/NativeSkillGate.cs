@@ -85,7 +85,7 @@ namespace Diavolo
         private static void Filter(PlayerCharacterMasterController __instance, CharacterBody ___body)
         {
             if (!___body || !___body.hasEffectiveAuthority ||
-                !___body.GetComponent<ExtraInputs>() || !ExtraGamepad.ModifierHeld)
+                !___body.GetComponent<ExtraInputs>() || !ExtraGamepad.R3Held)
                 return;
 
             // The body must also be some local user's cached body; the first match suppresses and

@@ -24,7 +24,7 @@ namespace Diavolo
         public override void OnEnter()
         {
             base.OnEnter();
-            BeginAttack("block", 0.25f, visible: true);
+            BeginAttack("block", 0.25f, aimUser: true);
             GetComponent<StandDefense>().Blocking = true;
         }
 

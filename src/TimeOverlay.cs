@@ -43,7 +43,16 @@ namespace Diavolo
                 foreach (var path in paths)
                 {
                     var frame = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                    if (frame.LoadImage(File.ReadAllBytes(path), true)) frames.Add(frame);
+                    if (frame.LoadImage(File.ReadAllBytes(path), false))
+                    {
+                        // Key the green screen out, then drop the readable copy as before.
+                        var pixels = frame.GetPixels32();
+                        for (int i = 0; i < pixels.Length; i++)
+                            OverlayChroma.Clean(ref pixels[i].r, ref pixels[i].g, ref pixels[i].b, ref pixels[i].a);
+                        frame.SetPixels32(pixels);
+                        frame.Apply(false, true);
+                        frames.Add(frame);
+                    }
                     else Destroy(frame);
                     yield return null;
                 }

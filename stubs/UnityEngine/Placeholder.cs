@@ -1,0 +1,2 @@
+// Stand-in for Unity: placeholder until the stand-in lands.
+namespace UnityEngine { }
