@@ -139,7 +139,7 @@ public sealed class BloodBlind : MonoBehaviour
     {
         initialized=true; oldSkills=body.allSkillsDisabled; body.allSkillsDisabled=true;
         // Targets are cleared before pausing so the AI does not resume on its old enemy.
-        if(body.master)foreach(var ai in body.master.GetComponents<CharacterAI.BaseAI>()){ai.currentEnemy.Reset();ai.customTarget.Reset();Pause(ai);}
+        if(body.master)foreach(var ai in body.master.GetComponents<RoR2.CharacterAI.BaseAI>()){ai.currentEnemy.Reset();ai.customTarget.Reset();Pause(ai);}
         foreach(var state in body.GetComponents<EntityStateMachine>())
             state.SetInterruptState(new Idle(),(InterruptPriority)9);
         if(body.characterMotor){body.characterMotor.velocity=Vector3.zero;Pause(body.characterMotor);}

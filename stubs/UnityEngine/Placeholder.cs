@@ -1,2 +1,0 @@
-// Stand-in for Unity: placeholder until the stand-in lands.
-namespace UnityEngine { }
