@@ -55,18 +55,23 @@ namespace Host
             LocalUserManager.ClearUsers();
             PlayerCharacterMasterController.ClearNativeInput();
             NetworkServer.active = NetworkClient.active = true;
-            NetworkingAPI.RemotePeer = false;
-            NetworkingAPI.Log.Clear();
-            ContentAddition.Survivors.Clear();
+            NetworkingAPI.Reset();
+            ContentAddition.Bodies.Clear(); ContentAddition.Masters.Clear(); ContentAddition.EntityStates.Clear();
+            ContentAddition.SkillDefs.Clear(); ContentAddition.SkillFamilies.Clear(); ContentAddition.Survivors.Clear();
+            RiskOfOptions.ModSettingsManager.Options.Clear();
+            RiskOfOptions.ModSettingsManager.Descriptions.Clear();
+            new HarmonyLib.Harmony("host").UnpatchAll("local.diavolo.controller");
             Directory.CreateDirectory(ConfigFolder);
             Directory.CreateDirectory(AudioFolder);
             foreach (var old in Directory.GetFiles(AudioFolder, "*.wav")) File.Delete(old);
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) Environment.SetEnvironmentVariable("DIAVOLO_AUDIO_OUT", AudioFolder);
             else SetEnv("DIAVOLO_AUDIO_OUT", AudioFolder, 1);
             Paths.ConfigPath = ConfigFolder;
-            Pad(0);
+            try { Pad(0); } catch (DllNotFoundException) { } // the pad device sits beside the program (stubs/native/native.targets)
 
             var assembly = Assembly.LoadFrom(Path.Combine(PluginFolder, "Diavolo.dll"));
+            // A second start in one process (tests) reloads the plug-in; its binding list is static, as if the game had restarted it starts empty.
+            (assembly.GetType("Diavolo.ControllerBindings")?.GetField("Choices", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null) as System.Collections.IList)?.Clear();
             foreach (var type in assembly.GetTypes())
                 if (type.GetCustomAttribute<BepInPlugin>() is BepInPlugin meta) Chainloader.PluginInfos.Remove(meta.GUID);
             var info = Chainloader.LoadPlugin(assembly, PluginFolder).FirstOrDefault();
@@ -182,7 +187,7 @@ namespace Host
             }
             s.AppendLine("hud (" + GUI.Drawn.Count + " drawn last frame):");
             foreach (var d in GUI.Drawn) s.AppendLine("  " + d);
-            var files = Directory.Exists(AudioFolder) ? Directory.GetFiles(AudioFolder, "*.wav").OrderBy(f => File.GetLastWriteTimeUtc(f)).ToArray() : new string[0];
+            var files = Directory.Exists(AudioFolder) ? Directory.GetFiles(AudioFolder, "*.wav").OrderBy(f => f, StringComparer.Ordinal).ToArray() : new string[0];
             var fresh = files.Where(heardFiles.Add).ToArray();
             s.AppendLine("audio (" + fresh.Length + " new):");
             foreach (var f in fresh) s.AppendLine("  " + Path.GetFileName(f) + " " + new FileInfo(f).Length + " bytes");

@@ -25,6 +25,9 @@ namespace R2API.Networking
             return false;
         }
 
+        // Driver: forget registered types, the log and the remote peer (a fresh load in the same process).
+        public static void Reset() { registered.Clear(); Log.Clear(); RemotePeer = false; }
+
         internal static void Send(INetMessage message, NetworkDestination destination)
         {
             if (message == null) throw new ArgumentNullException(nameof(message));

@@ -86,7 +86,6 @@ namespace RoR2
     {
         float currentHealth = float.NaN;
         public bool godMode;
-        public GameObject lastHitAttacker { get; private set; }
         public CharacterBody body => GetComponent<CharacterBody>();
         public float fullHealth { get { var b = body; return b ? b.maxHealth : 100f; } }
         public float health { get { if (float.IsNaN(currentHealth)) currentHealth = fullHealth; return currentHealth; } set => currentHealth = value; }
@@ -122,7 +121,6 @@ namespace RoR2
             amount = Mathf.Max(0f, amount);
             float before = health;
             health = Mathf.Max(0f, before - amount);
-            lastHitAttacker = damageInfo.attacker;
             if (self)
             {
                 if (damageInfo.force != Vector3.zero)
@@ -141,6 +139,7 @@ namespace RoR2
             if (before > 0f && !alive) Die(report);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageType damageType = DamageType.Generic)
         {
             if (!NetworkServer.active || !alive) return;
@@ -172,7 +171,6 @@ namespace RoR2
             public bool down;
             bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { wasDown = down; down = newState; }
         }
 
@@ -314,8 +312,6 @@ namespace RoR2
         {
             get { for (var t = transform; t; t = t.parent) { var h = t.GetComponent<HealthComponent>(); if (h) return h; } return null; }
         }
-        public Collider collider => GetComponent<Collider>();
-        public HurtBoxGroup hurtBoxGroup => GetComponentInParent<HurtBoxGroup>();
         public TeamIndex teamIndex { get { var h = healthComponent; return h ? TeamComponent.Of(h.gameObject) : TeamIndex.None; } }
         void OnEnable() { if (isBullseye && !bullseyes.Contains(this)) bullseyes.Add(this); }
         void OnDisable() { bullseyes.Remove(this); }
@@ -326,7 +322,7 @@ namespace RoR2
         HurtBox[] boxes;
         int deactivators;
         void Awake() { boxes = null; }
-        public HurtBox[] hurtBoxes { get { if (boxes == null || System.Array.Exists(boxes, b => !b)) boxes = GetComponentsInChildren<HurtBox>(true); return boxes; } set => boxes = value; }
+        public HurtBox[] hurtBoxes { get { if (boxes == null || System.Array.Exists(boxes, b => !b)) boxes = GetComponentsInChildren<HurtBox>(true); return boxes; } }
         public HurtBox mainHurtBox { get { foreach (var b in hurtBoxes) if (b.isBullseye) return b; return hurtBoxes.Length > 0 ? hurtBoxes[0] : null; } }
         public int hurtBoxesDeactivatorCounter
         {

@@ -12,7 +12,6 @@ namespace RoR2
         public byte a;
         public static TeamMask all => new TeamMask { a = (byte)((1 << (int)TeamIndex.Count) - 1) };
         public bool HasTeam(TeamIndex team) => team >= 0 && team < TeamIndex.Count && (a & (1 << (int)team)) != 0;
-        public void AddTeam(TeamIndex team) { if (team >= 0 && team < TeamIndex.Count) a |= (byte)(1 << (int)team); }
         public void RemoveTeam(TeamIndex team) { if (team >= 0 && team < TeamIndex.Count) a &= (byte)~(1 << (int)team); }
         public static TeamMask GetEnemyTeams(TeamIndex team) { var mask = all; mask.RemoveTeam(team); return mask; }
         internal static bool AreEnemies(TeamIndex attacker, TeamIndex victim) => attacker == TeamIndex.None || GetEnemyTeams(attacker).HasTeam(victim);
@@ -29,7 +28,7 @@ namespace RoR2
         public int intVal;
         public LayerIndex(int value) { intVal = value; }
         public int mask => 1 << intVal;
-        public static readonly LayerIndex defaultLayer = new LayerIndex(0), world = new LayerIndex(3), body = new LayerIndex(8), entityPrecise = new LayerIndex(9);
+        public static readonly LayerIndex world = new LayerIndex(3), body = new LayerIndex(8), entityPrecise = new LayerIndex(9);
     }
 
     [Flags]
@@ -73,7 +72,6 @@ namespace RoR2
     {
         static int count;
         public string name;
-        public bool canStack, isDebuff;
         public readonly int buffIndex = count++;
         public override string ToString() => name;
     }
@@ -93,7 +91,6 @@ namespace RoR2
         public enum DotIndex { None = -1, Bleed }
         sealed class Stack { public GameObject attacker; public DotIndex index; public float remaining, tick, damagePerTick; }
         readonly List<Stack> stacks = new List<Stack>();
-        public int stackCount => stacks.Count;
 
         public static void InflictDot(GameObject victimObject, GameObject attackerObject, DotIndex dotIndex, float duration = 3f, float damageMultiplier = 1f)
         {

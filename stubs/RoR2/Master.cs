@@ -14,7 +14,6 @@ namespace RoR2
         public TeamIndex teamIndex = TeamIndex.Monster;
         GameObject bodyInstanceObject;
 
-        public GameObject GetBodyObject() => bodyInstanceObject ? bodyInstanceObject : null;
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)

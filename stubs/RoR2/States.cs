@@ -15,7 +15,6 @@ namespace EntityStates
         static readonly Dictionary<string, Type> known = new Dictionary<string, Type>();
         public string typeName;
         public SerializableEntityStateType(Type stateType) { typeName = stateType?.FullName; if (stateType != null) known.TryAdd(typeName, stateType); }
-        public SerializableEntityStateType(string typeName) { this.typeName = typeName; }
         // Resolved by name: the first type registered under a name wins.
         public Type stateType => typeName == null ? null : known.TryGetValue(typeName, out var t) ? t : Type.GetType(typeName);
         internal EntityState Instantiate() { var t = stateType; return t != null && typeof(EntityState).IsAssignableFrom(t) ? (EntityState)Activator.CreateInstance(t) : null; }
@@ -90,7 +89,7 @@ namespace EntityStates
             var move = input.moveVector; move.y = 0f;
             if (motor) motor.moveDirection = move;
             if (characterDirection) characterDirection.moveVector = move;
-            if (body) body.isSprinting = input.sprint.down && move.sqrMagnitude > 0.01f || body.isSprinting && move.sqrMagnitude > 0.01f;
+            if (body) body.isSprinting = move.sqrMagnitude > 0.01f && (input.sprint.down || body.isSprinting);
             if (motor && body && input.jump.down && !jumpHeld && (motor.isGrounded || motor.jumpCount < body.maxJumpCount)) motor.Jump(body.jumpPower);
             jumpHeld = input.jump.down;
         }
@@ -222,7 +221,6 @@ namespace RoR2
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
 
-        public GenericSkill GetSkill(SkillSlot slot) => slot == SkillSlot.Primary ? primary : slot == SkillSlot.Secondary ? secondary : slot == SkillSlot.Utility ? utility : slot == SkillSlot.Special ? special : null;
     }
 
     public class GenericSkill : MonoBehaviour
