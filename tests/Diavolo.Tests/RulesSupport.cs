@@ -34,8 +34,8 @@ namespace Diavolo.Tests
             try
             {
                 // One plug-in per process in the game: drop the patches an earlier load installed before loading again.
-                new Harmony("local.diavolo.controller").UnpatchSelf();
-                new Harmony("local.diavolo.damage").UnpatchSelf();
+                new Harmony("local.diavolo.controller").UnpatchAll("local.diavolo.controller");
+                new Harmony("local.diavolo.damage").UnpatchAll("local.diavolo.damage");
                 Chainloader.PluginInfos.Remove(Guid);
                 var plugin = Chainloader.LoadPlugin(typeof(Plugin), Path.GetDirectoryName(typeof(Plugin).Assembly.Location))?.Instance as Plugin;
                 Assert.NotNull(plugin);
