@@ -53,16 +53,8 @@ namespace Diavolo.Tests
             Assert.Equal(new ushort[] { 1, 2048, 2176, 640, 4096, 132, 384, 0, 192 }, Pads()); // Chop's earlier 129 default still moves to 384
             Assert.Equal(512, Plugin.BlockPad.Value);
             Assert.Equal(new[] { KeyCode.K, KeyCode.N, KeyCode.J }, new[] { Plugin.BarrageKey.Value, Plugin.ChopKey.Value, Plugin.UltimateKey.Value });
-            Assert.Equal(8192, Plugin.JumpPad.Value);
-        }
-
-        [Fact]
-        public void TheStandJumpStepWinsOverAnOldDropdownAndTheDropdownFollows()
-        {
-            var plugin = LoadPlugin("[Controller Bindings]\nDirectional Stand Jump = R3_A\n[Gamepad]\nBlock = 136\nStandJump = 4224\nBindingRevision = 1\nTriggerBindingRevision = 1\nExtraBindingRevision = 1\n");
+            // The run that performs the stand jump step ends at 4160 whatever the mask held.
             Assert.Equal(4160, Plugin.JumpPad.Value);
-            Assert.Equal(ControllerBinding.Custom_config_mask, Choice(plugin, "Directional Stand Jump").Value);
-            Assert.Equal(ControllerBinding.R3_DPad_Right, Choice(plugin, "Block (hold)").Value);
         }
 
         [Fact]

@@ -22,13 +22,15 @@ namespace Diavolo.Tests
             NetworkServer.active = NetworkClient.active = true;
         }
 
-        // Loads the plug-in as BepInEx does, reading <temp>/local.diavolo.survivor.cfg written from cfg (none if null).
+        // Loads the plug-in as BepInEx does, reading <test output>/rules-config/local.diavolo.survivor.cfg written from cfg (none if null).
         public static Plugin LoadPlugin(string cfg = null)
         {
             Fresh();
-            var folder = Path.Combine(Path.GetTempPath(), "diavolo-rules-" + System.Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(AppContext.BaseDirectory, "rules-config");
+            var file = Path.Combine(folder, Guid + ".cfg");
             Directory.CreateDirectory(folder);
-            if (cfg != null) File.WriteAllText(Path.Combine(folder, Guid + ".cfg"), cfg);
+            File.Delete(file);
+            if (cfg != null) File.WriteAllText(file, cfg);
             var previous = Paths.ConfigPath;
             Paths.ConfigPath = folder;
             try
