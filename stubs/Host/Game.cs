@@ -60,7 +60,9 @@ namespace Host
             ContentAddition.SkillDefs.Clear(); ContentAddition.SkillFamilies.Clear(); ContentAddition.Survivors.Clear();
             RiskOfOptions.ModSettingsManager.Options.Clear();
             RiskOfOptions.ModSettingsManager.Descriptions.Clear();
+            // A second start in one process (tests) installs the plug-in's patches again: drop the first ones.
             new HarmonyLib.Harmony("host").UnpatchAll("local.diavolo.controller");
+            new HarmonyLib.Harmony("host").UnpatchAll("local.diavolo.damage");
             Directory.CreateDirectory(ConfigFolder);
             Directory.CreateDirectory(AudioFolder);
             foreach (var old in Directory.GetFiles(AudioFolder, "*.wav")) File.Delete(old);
