@@ -175,7 +175,7 @@ namespace RoR2
     {
         public static event Action<SceneCamera> onSceneCameraPreCull, onSceneCameraPostRender;
         public CameraRigController cameraRigController;
-        public new Camera camera;
+        public Camera camera;
 
         void LateUpdate()
         {

@@ -226,7 +226,7 @@ namespace RoR2
     public class GenericSkill : MonoBehaviour
     {
         public string skillName;
-        [SerializeField] private SkillFamily _skillFamily;
+        [SerializeField] private SkillFamily _skillFamily = null; // set by the mod through reflection
         SkillDef assigned;
         int currentStock;
         float rechargeStopwatch;
