@@ -163,7 +163,6 @@ public class ConfigFile
     }
     public string ConfigFilePath { get; }
     public bool SaveOnConfigSet { get; set; } = true;
-    public IEnumerable<ConfigEntryBase> Entries => entries.Values;
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));

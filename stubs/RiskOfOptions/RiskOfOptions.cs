@@ -38,14 +38,13 @@ namespace RiskOfOptions.OptionConfigs
     public class BaseOptionConfig
     {
         public delegate bool IsDisabledDelegate();
-        public string name = "", category = "", description = "";
-        public bool restartRequired, hidden;
+        public string name = "", category = "";
         public IsDisabledDelegate checkIfDisabled;
     }
     public class CheckBoxConfig : BaseOptionConfig { }
     public class ChoiceConfig : BaseOptionConfig { }
-    public class IntSliderConfig : BaseOptionConfig { public int min, max = 100; public string formatString = "{0}"; }
-    public class SliderConfig : BaseOptionConfig { public float min, max = 100; public string formatString = "{0:0}%"; }
+    public class IntSliderConfig : BaseOptionConfig { public int min, max = 100; }
+    public class SliderConfig : BaseOptionConfig { public float min, max = 100; }
 }
 
 namespace RiskOfOptions.Options
@@ -63,7 +62,6 @@ namespace RiskOfOptions.Options
         public string ModName { get; internal set; }
         public string Category => string.IsNullOrEmpty(Config.category) ? ConfigEntry.Definition.Section : Config.category;
         public string Name => string.IsNullOrEmpty(Config.name) ? ConfigEntry.Definition.Key : Config.name;
-        public string Description => string.IsNullOrEmpty(Config.description) ? ConfigEntry.Description.Description : Config.description;
         public string Identifier => $"{Category}.{Name}.{GetType().Name}".ToUpperInvariant();
         public bool Disabled => Config.checkIfDisabled?.Invoke() ?? false;
         public override string ToString() => $"{GetType().Name} {Category}/{Name} = {ConfigEntry.BoxedValue}{(Disabled ? " (disabled)" : "")}";
@@ -80,11 +78,9 @@ namespace RiskOfOptions.Options
         {
             if (!configEntry.SettingType.IsEnum) throw new ArgumentException("ChoiceOption needs an enum setting", nameof(configEntry));
         }
-        public string[] Choices => Enum.GetNames(ConfigEntry.SettingType);
     }
     public class IntSliderOption : BaseOption
     {
-        public IntSliderOption(ConfigEntry<int> configEntry) : this(configEntry, new IntSliderConfig()) { }
         public IntSliderOption(ConfigEntry<int> configEntry, IntSliderConfig config) : base(configEntry, config)
         {
             if (config.min >= config.max) throw new ArgumentException("IntSliderConfig.min must be below max");
@@ -92,7 +88,6 @@ namespace RiskOfOptions.Options
     }
     public class SliderOption : BaseOption
     {
-        public SliderOption(ConfigEntry<float> configEntry) : this(configEntry, new SliderConfig()) { }
         public SliderOption(ConfigEntry<float> configEntry, SliderConfig config) : base(configEntry, config)
         {
             if (config.min >= config.max) throw new ArgumentException("SliderConfig.min must be below max");

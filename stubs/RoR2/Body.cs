@@ -284,7 +284,7 @@ namespace RoR2
         }
     }
 
-    public class RigidbodyMotor : MonoBehaviour { public Vector3 moveVector; }
+    public class RigidbodyMotor : MonoBehaviour { }
 
     public class DeathRewards : MonoBehaviour { public uint goldReward, expReward; }
 
@@ -292,8 +292,8 @@ namespace RoR2
 
     public class CharacterModel : MonoBehaviour
     {
-        public struct RendererInfo { public Renderer renderer; public Material defaultMaterial; }
-        public struct LightInfo { public Color defaultColor; }
+        public struct RendererInfo { public Renderer renderer; }
+        public struct LightInfo { }
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
         int invisibility;
         public int invisibilityCount

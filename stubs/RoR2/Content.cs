@@ -135,7 +135,7 @@ namespace RoR2
         }
     }
 
-    public enum BodyIndex { None = -1 }
+    public enum BodyIndex { }
 
     public static class BodyCatalog
     {
@@ -147,7 +147,6 @@ namespace RoR2
             return (BodyIndex)index;
         }
         public static BodyIndex FindBodyIndex(GameObject bodyPrefab) { int index = bodyPrefab ? bodies.IndexOf(bodyPrefab) : -1; return (BodyIndex)index; }
-        public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)bodies.FindIndex(b => b && b.name == bodyName);
     }
 
     public class Loadout
@@ -161,7 +160,6 @@ namespace RoR2
         {
             internal readonly Dictionary<BodyIndex, uint> skins = new Dictionary<BodyIndex, uint>();
             public uint GetSkinIndex(BodyIndex bodyIndex) => skins.TryGetValue(bodyIndex, out var skin) ? skin : 0u;
-            public void SetSkinIndex(BodyIndex bodyIndex, uint skinIndex) => skins[bodyIndex] = skinIndex;
         }
     }
 
@@ -198,10 +196,10 @@ namespace RoR2
 
     public class SkinDefParams : ScriptableObject
     {
-        public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
-        public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        public struct ProjectileGhostReplacement { public GameObject projectilePrefab, projectileGhostReplacementPrefab; }
-        public struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
+        public struct GameObjectActivation { }
+        public struct MeshReplacement { }
+        public struct ProjectileGhostReplacement { }
+        public struct MinionSkinReplacement { }
         public CharacterModel.RendererInfo[] rendererInfos;
         public GameObjectActivation[] gameObjectActivations;
         public MeshReplacement[] meshReplacements;
@@ -214,8 +212,8 @@ namespace RoR2
 
     public class CharacterSelectSurvivorPreviewDisplayController : MonoBehaviour
     {
-        public struct SkillChangeResponse { public SkillDef triggerSkill; }
-        public struct SkinChangeResponse { public SkinDef triggerSkin; }
+        public struct SkillChangeResponse { }
+        public struct SkinChangeResponse { }
         public GameObject bodyPrefab;
         public NetworkUser networkUser;
         public SkillChangeResponse[] skillChangeResponses = new SkillChangeResponse[0];

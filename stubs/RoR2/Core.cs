@@ -36,7 +36,7 @@ namespace RoR2
 
     public enum AttackerFiltering { Default, NeverHitSelf }
 
-    public struct ProcChainMask { public uint mask; }
+    public struct ProcChainMask { }
 
     public class DamageInfo
     {
@@ -46,7 +46,6 @@ namespace RoR2
         public Vector3 position, force;
         public DamageType damageType;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
-        public ProcChainMask procChainMask;
     }
 
     public class DamageReport
@@ -70,9 +69,7 @@ namespace RoR2
 
     public class BuffDef
     {
-        static int count;
         public string name;
-        public readonly int buffIndex = count++;
         public override string ToString() => name;
     }
 

@@ -31,7 +31,6 @@ namespace EntityStates
         protected RoR2.InputBankTest inputBank => GetComponent<RoR2.InputBankTest>();
         protected RoR2.CharacterMotor characterMotor => GetComponent<RoR2.CharacterMotor>();
         protected RoR2.CharacterDirection characterDirection => GetComponent<RoR2.CharacterDirection>();
-        protected RoR2.HealthComponent healthComponent => GetComponent<RoR2.HealthComponent>();
         protected RoR2.SkillLocator skillLocator => GetComponent<RoR2.SkillLocator>();
         protected RoR2.ModelLocator modelLocator => GetComponent<RoR2.ModelLocator>();
         protected bool isAuthority { get { var body = characterBody; return body ? body.hasEffectiveAuthority : NetworkServer.active; } }
@@ -217,7 +216,7 @@ namespace RoR2
     public class SkillLocator : MonoBehaviour
     {
         [Serializable]
-        public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken; public Sprite icon; }
+        public struct PassiveSkill { public bool enabled; public string skillNameToken; }
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
 
