@@ -75,6 +75,7 @@ namespace RoR2
             var capsule = go.AddComponent<CapsuleCollider>();
             capsule.height = height; capsule.radius = radius;
             go.AddComponent<KinematicCharacterMotor>();
+            go.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             var body = go.AddComponent<CharacterBody>();
             body.baseNameToken = "MERC_BODY_NAME"; body.subtitleNameToken = "MERC_BODY_SUBTITLE";
             go.AddComponent<HealthComponent>();
