@@ -117,15 +117,15 @@ namespace Diavolo
             // 0 to 4224; the next step converts that 4224 in the same run.
             if (extraBindingMigration.Value < 1) { if (BlockPad.Value == 0) BlockPad.Value = 136; if (JumpPad.Value == 0) JumpPad.Value = 4224; extraBindingMigration.Value = 1; }
             var jumpMigration = Config.Bind("Gamepad", "LeftStickJumpRevision", 0, "L3+A stand jump migration.");
-            // Captured before the jump block stores 1, so the value still knows after Initialize
-            // whether this run performed the jump step.
-            bool replaceLegacyJump = jumpMigration.Value < 1;
+            // Captured before the jump block stores 1 and rewrites JumpPad, so the value still knows
+            // after Initialize whether this run replaced the old 4224 or an unset 0.
+            bool replaceLegacyJump = jumpMigration.Value < 1 && (JumpPad.Value == 4224 || JumpPad.Value == 0);
             // Both the earlier 4224 default and an unset 0 are replaced with 4160; any other user
             // mask is kept.
             if (jumpMigration.Value < 1) { if (JumpPad.Value == 4224 || JumpPad.Value == 0) JumpPad.Value = 4160; jumpMigration.Value = 1; }
             ControllerBindings.Initialize(Config);
-            // Reapplied after ControllerBindings.Initialize, so on the run that performs the jump
-            // step JumpPad ends at 4160 regardless of what that call leaves in it.
+            // Reapplied after ControllerBindings.Initialize, so on the run that replaces the old
+            // default JumpPad ends at 4160 whatever that call leaves in it; a user mask is untouched.
             if (replaceLegacyJump) JumpPad.Value = 4160;
             // If the gate cannot be installed, the extra gamepad moves are turned off instead of
             // being allowed to fire alongside the game's own controller skills; keyboard keys are

@@ -155,7 +155,7 @@ namespace Diavolo
             var clip = new Clip();
             using (var r = new BinaryReader(File.OpenRead(path)))
             {
-                if (new string(r.ReadChars(4)) != "RIFF") return null;
+                if (r.BaseStream.Length < 12 || new string(r.ReadChars(4)) != "RIFF") return null;
                 r.ReadInt32();
                 if (new string(r.ReadChars(4)) != "WAVE") return null;
                 // Walks RIFF chunks by their 8-byte id and size header; chunks may come in any
@@ -165,7 +165,7 @@ namespace Diavolo
                     var id = new string(r.ReadChars(4));
                     var size = r.ReadInt32();
                     var next = r.BaseStream.Position + size;
-                    if (size < 0 || next > r.BaseStream.Length) return null;
+                    if (size < 0 || next > r.BaseStream.Length || id == "fmt " && size < 16) return null;
                     if (id == "fmt ")
                     {
                         // Only uncompressed PCM (format tag 1) at 16 bits is accepted; byte rate

@@ -113,6 +113,8 @@ namespace Diavolo.Tests
         [InlineData("no-data", -1f)]
         [InlineData("size-past-end", -1f)]
         [InlineData("negative-size", -1f)]
+        [InlineData("cut-header", -1f)]
+        [InlineData("short-fmt", -1f)]
         [InlineData("missing", -1f)]
         public void WavParserReadsPcm16InAnyChunkOrderAndRejectsEverythingElse(string kind, float seconds)
         {
@@ -129,7 +131,10 @@ namespace Diavolo.Tests
                 "no-data" => Riff("RIFF", "WAVE", Fmt(1, 2, 8000, 16)),
                 "size-past-end" => Riff("RIFF", "WAVE", Fmt(1, 2, 8000, 16), Chunk("data", pcm.Length + 2, pcm)),
                 "negative-size" => Riff("RIFF", "WAVE", Fmt(1, 2, 8000, 16), Chunk("data", -8, pcm)),
-                // A fmt chunk that claims 4 bytes, last in the file: it cannot hold the 16 the parser reads.
+                // Cut inside the 12-byte RIFF header.
+                "cut-header" => Encoding.ASCII.GetBytes("RIFF\x04\x00"),
+                // A fmt chunk that claims 4 bytes (PCM, stereo), last in the file: it cannot hold the 16 the parser reads.
+                "short-fmt" => Riff("RIFF", "WAVE", Chunk("data", pcm.Length, pcm), Chunk("fmt ", 4, new byte[] { 1, 0, 2, 0 })),
                 _ => null,
             };
             var name = "rules-wav-" + kind;

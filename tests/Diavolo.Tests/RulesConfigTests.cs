@@ -53,8 +53,7 @@ namespace Diavolo.Tests
             Assert.Equal(new ushort[] { 1, 2048, 2176, 640, 4096, 132, 384, 0, 192 }, Pads()); // Chop's earlier 129 default still moves to 384
             Assert.Equal(512, Plugin.BlockPad.Value);
             Assert.Equal(new[] { KeyCode.K, KeyCode.N, KeyCode.J }, new[] { Plugin.BarrageKey.Value, Plugin.ChopKey.Value, Plugin.UltimateKey.Value });
-            // The run that performs the stand jump step ends at 4160 whatever the mask held.
-            Assert.Equal(4160, Plugin.JumpPad.Value);
+            Assert.Equal(8192, Plugin.JumpPad.Value);
         }
 
         [Fact]
