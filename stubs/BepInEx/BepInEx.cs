@@ -85,8 +85,8 @@ namespace BepInEx.Bootstrap
         static readonly ManualLogSource log = new ManualLogSource("BepInEx");
         static bool hostLoaded;
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        // Assemblies whose plug-ins (the R2API and Risk of Options stand-ins) are loaded before the first driver load; clear or edit before it to leave one out.
-        public static List<string> HostPluginAssemblies { get; } = new List<string> { "R2API", "RiskOfOptions" };
+        // Assemblies whose plug-ins (the R2API and Risk of Options stand-ins) are loaded before the first driver load.
+        static readonly string[] hostPluginAssemblies = { "R2API", "RiskOfOptions" };
         public static GameObject ManagerObject { get; private set; }
 
         internal static BepInPlugin GetMetadata(Type type) => type.GetCustomAttribute<BepInPlugin>(false);
@@ -121,7 +121,7 @@ namespace BepInEx.Bootstrap
         {
             if (hostLoaded) return;
             hostLoaded = true;
-            foreach (var name in HostPluginAssemblies)
+            foreach (var name in hostPluginAssemblies)
             {
                 Assembly assembly;
                 try { assembly = Assembly.Load(new AssemblyName(name)); }
@@ -134,10 +134,10 @@ namespace BepInEx.Bootstrap
         {
             var metadata = GetMetadata(type);
             if (metadata == null || !typeof(BaseUnityPlugin).IsAssignableFrom(type) || type.IsAbstract) throw new ArgumentException("Not a BepInEx plug-in class: " + type);
-            if (PluginInfos.ContainsKey(metadata.GUID)) { log.LogWarning($"Skipping [{metadata.Name}] because a plug-in with GUID {metadata.GUID} is already loaded"); return null; }
+            if (PluginInfos.ContainsKey(metadata.GUID)) { log.LogWarning($"{metadata.GUID} is already loaded"); return null; }
             var dependencies = GetDependencies(type);
             var missing = dependencies.Where(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0 && !PluginInfos.ContainsKey(d.DependencyGUID)).Select(d => d.DependencyGUID).ToArray();
-            if (missing.Length > 0) { log.LogError($"Could not load [{metadata.Name} {metadata.Version}] because it has missing dependencies: {string.Join(", ", missing)}"); return null; }
+            if (missing.Length > 0) { log.LogError($"{metadata.Name} not loaded: missing {string.Join(", ", missing)}"); return null; }
             var file = Path.GetFileName(type.Assembly.Location);
             var info = new PluginInfo { Metadata = metadata, Dependencies = dependencies, Location = Path.Combine(pluginFolder ?? "", string.IsNullOrEmpty(file) ? type.Assembly.GetName().Name + ".dll" : file) };
             PluginInfos[metadata.GUID] = info;

@@ -9,17 +9,9 @@ using System.Text;
 namespace BepInEx.Configuration;
 public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
 {
-    static readonly char[] invalid = { '=', '\n', '\t', '\\', '"', '\'', '[', ']' };
     public ConfigDefinition(string section, string key)
     {
-        Check(section, nameof(section)); Check(key, nameof(key));
         Section = section; Key = key;
-    }
-    static void Check(string value, string name)
-    {
-        if (value == null) throw new ArgumentNullException(name);
-        if (value.Trim() != value) throw new ArgumentException("Cannot use whitespace characters at start or end of section and key names", name);
-        if (value.IndexOfAny(invalid) >= 0) throw new ArgumentException("Cannot use any of the following characters in section and key names: = \\n \\t \\ \" ' [ ]", name);
     }
     public string Section { get; }
     public string Key { get; }
@@ -43,17 +35,14 @@ public class ConfigDescription
 
 public abstract class AcceptableValueBase
 {
-    protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-    public Type ValueType { get; }
     public abstract object Clamp(object value);
     public abstract string ToDescriptionString();
 }
 
 public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 {
-    public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+    public AcceptableValueRange(T minValue, T maxValue)
     {
-        if (minValue.CompareTo(maxValue) >= 0) throw new ArgumentException("minValue has to be lower than maxValue");
         MinValue = minValue; MaxValue = maxValue;
     }
     public virtual T MinValue { get; }
@@ -79,8 +68,6 @@ public abstract class ConfigEntryBase
     {
         ConfigFile = configFile; Definition = definition; SettingType = settingType;
         Description = configDescription ?? ConfigDescription.Empty;
-        if (Description.AcceptableValues != null && !settingType.IsAssignableFrom(Description.AcceptableValues.ValueType))
-            throw new ArgumentException("configDescription.AcceptableValues is for a different type than the type of this setting");
         DefaultValue = defaultValue;
     }
     public ConfigFile ConfigFile { get; }
@@ -93,7 +80,7 @@ public abstract class ConfigEntryBase
     public void SetSerializedValue(string value)
     {
         try { BoxedValue = Values.FromText(value, SettingType); }
-        catch (Exception e) { Console.Error.WriteLine($"[Warning:   BepInEx] Config value of setting \"{Definition}\" could not be parsed and will be ignored. Reason: {e.Message}; Value: {value}"); }
+        catch (Exception e) { Console.Error.WriteLine($"[Warning] Ignored {Definition} = {value}: {e.Message}"); }
     }
     protected T ClampValue<T>(T value) => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
     internal abstract void RaiseChanged(object sender, EventArgs args);
@@ -129,7 +116,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
 
 internal static class Values
 {
-    internal static bool CanConvert(Type type) => type == typeof(string) || type == typeof(bool) || type.IsEnum || type.IsPrimitive && typeof(IConvertible).IsAssignableFrom(type) || type == typeof(decimal);
     internal static string ToText(object value) => value switch
     {
         null => "",
@@ -159,21 +145,18 @@ public class ConfigFile
         ConfigFilePath = Path.GetFullPath(configPath ?? throw new ArgumentNullException(nameof(configPath)));
         owner = ownerMetadata;
         if (File.Exists(ConfigFilePath)) Reload();
-        else if (saveOnInit) Save();
     }
     public string ConfigFilePath { get; }
-    public bool SaveOnConfigSet { get; set; } = true;
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
     public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
     {
-        if (!Values.CanConvert(typeof(T))) throw new ArgumentException($"Type {typeof(T)} is not supported by the config system");
         if (entries.TryGetValue(configDefinition, out var existing)) return (ConfigEntry<T>)existing;
         var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
         entries[configDefinition] = entry;
         if (orphaned.TryGetValue(configDefinition, out var text)) { orphaned.Remove(configDefinition); entry.SetSerializedValue(text); }
-        if (SaveOnConfigSet) Save();
+        Save();
         return entry;
     }
 
@@ -190,8 +173,7 @@ public class ConfigFile
                 if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2); continue; }
                 int split = line.IndexOf('=');
                 if (split < 0) continue;
-                ConfigDefinition definition;
-                try { definition = new ConfigDefinition(section, line.Substring(0, split).Trim()); } catch (ArgumentException) { continue; }
+                var definition = new ConfigDefinition(section, line.Substring(0, split).Trim());
                 var value = line.Substring(split + 1).Trim();
                 if (entries.TryGetValue(definition, out var entry)) entry.SetSerializedValue(value);
                 else orphaned[definition] = value;
@@ -232,6 +214,6 @@ public class ConfigFile
     internal void OnSettingChanged(ConfigEntryBase changedEntry)
     {
         changedEntry.RaiseChanged(changedEntry, new SettingChangedEventArgs(changedEntry));
-        if (SaveOnConfigSet && !reloading) Save();
+        if (!reloading) Save();
     }
 }

@@ -74,11 +74,9 @@ namespace R2API
     public static class LanguageAPI
     {
         public const string PluginGUID = "com.bepis.r2api.language";
-        public static readonly Dictionary<string, string> Tokens = new Dictionary<string, string>();
         public static void Add(string key, string value)
         {
             if (key == null) throw new ArgumentNullException(nameof(key));
-            Tokens[key] = value;
             Language.SetStringByToken(key, value);
         }
     }

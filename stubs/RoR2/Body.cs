@@ -85,7 +85,6 @@ namespace RoR2
     public class HealthComponent : MonoBehaviour
     {
         float currentHealth = float.NaN;
-        public bool godMode;
         public CharacterBody body => GetComponent<CharacterBody>();
         public float fullHealth { get { var b = body; return b ? b.maxHealth : 100f; } }
         public float health { get { if (float.IsNaN(currentHealth)) currentHealth = fullHealth; return currentHealth; } set => currentHealth = value; }
@@ -111,7 +110,7 @@ namespace RoR2
         {
             if (!alive || damageInfo.rejected) return;
             var self = body;
-            if (godMode || self && self.HasBuff(RoR2Content.Buffs.HiddenInvincibility)) { damageInfo.rejected = true; return; }
+            if (self && self.HasBuff(RoR2Content.Buffs.HiddenInvincibility)) { damageInfo.rejected = true; return; }
             float amount = damageInfo.damage * (damageInfo.crit ? 2f : 1f);
             if ((damageInfo.damageType & DamageType.BypassArmor) == 0 && self)
             {

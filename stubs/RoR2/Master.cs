@@ -200,7 +200,7 @@ namespace RoR2.CharacterAI
     {
         public string customName;
         public SkillSlot skillSlot = SkillSlot.None;
-        public float minDistance, maxDistance = float.PositiveInfinity;
+        public float maxDistance = float.PositiveInfinity;
         public bool moveTowardTarget = true;
     }
 
@@ -262,7 +262,7 @@ namespace RoR2.CharacterAI
                 distance = delta.magnitude;
                 input.aimDirection = delta;
                 foreach (var driver in GetComponents<AISkillDriver>())
-                    if (driver.enabled && distance >= driver.minDistance && distance <= driver.maxDistance) { chosen = driver; break; }
+                    if (driver.enabled && distance <= driver.maxDistance) { chosen = driver; break; }
                 var flat = Vector3.ProjectOnPlane(delta, Vector3.up);
                 input.moveVector = (!chosen || chosen.moveTowardTarget) && flat.sqrMagnitude > 1e-4f ? flat.normalized : Vector3.zero;
             }

@@ -71,12 +71,10 @@ namespace UnityEngine
     public sealed class ParticleSystem : Component
     {
         internal Dictionary<string, object> settings = new Dictionary<string, object>();
-        internal T Get<T>(string key, T def) => settings.TryGetValue(key, out var v) ? (T)v : def;
         internal void Set(string key, object value) => settings[key] = value;
         internal override void AfterClone() => settings = new Dictionary<string, object>(settings);
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) => isPlaying = false;
+        public void Play() { }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) { }
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);
@@ -100,41 +98,41 @@ namespace UnityEngine
         public struct MainModule
         {
             readonly ParticleSystem p; internal MainModule(ParticleSystem p) { this.p = p; }
-            public bool loop { get => p.Get("main.loop", true); set => p.Set("main.loop", value); }
-            public float duration { get => p.Get("main.duration", 5f); set => p.Set("main.duration", value); }
-            public int maxParticles { get => p.Get("main.maxParticles", 1000); set => p.Set("main.maxParticles", value); }
-            public MinMaxCurve startLifetime { get => p.Get("main.startLifetime", new MinMaxCurve(5)); set => p.Set("main.startLifetime", value); }
-            public MinMaxCurve startSpeed { get => p.Get("main.startSpeed", new MinMaxCurve(5)); set => p.Set("main.startSpeed", value); }
-            public MinMaxCurve startSize { get => p.Get("main.startSize", new MinMaxCurve(1)); set => p.Set("main.startSize", value); }
-            public MinMaxCurve gravityModifier { get => p.Get("main.gravityModifier", new MinMaxCurve(0)); set => p.Set("main.gravityModifier", value); }
-            public ParticleSystemSimulationSpace simulationSpace { get => p.Get("main.simulationSpace", ParticleSystemSimulationSpace.Local); set => p.Set("main.simulationSpace", value); }
+            public bool loop { set => p.Set("main.loop", value); }
+            public float duration { set => p.Set("main.duration", value); }
+            public int maxParticles { set => p.Set("main.maxParticles", value); }
+            public MinMaxCurve startLifetime { set => p.Set("main.startLifetime", value); }
+            public MinMaxCurve startSpeed { set => p.Set("main.startSpeed", value); }
+            public MinMaxCurve startSize { set => p.Set("main.startSize", value); }
+            public MinMaxCurve gravityModifier { set => p.Set("main.gravityModifier", value); }
+            public ParticleSystemSimulationSpace simulationSpace { set => p.Set("main.simulationSpace", value); }
         }
         public struct EmissionModule
         {
             readonly ParticleSystem p; internal EmissionModule(ParticleSystem p) { this.p = p; }
-            public MinMaxCurve rateOverTime { get => p.Get("emission.rateOverTime", new MinMaxCurve(10)); set => p.Set("emission.rateOverTime", value); }
+            public MinMaxCurve rateOverTime { set => p.Set("emission.rateOverTime", value); }
             public void SetBursts(Burst[] bursts) => p.Set("emission.bursts", (Burst[])bursts.Clone());
         }
         public struct ShapeModule
         {
             readonly ParticleSystem p; internal ShapeModule(ParticleSystem p) { this.p = p; }
-            public ParticleSystemShapeType shapeType { get => p.Get("shape.shapeType", ParticleSystemShapeType.Cone); set => p.Set("shape.shapeType", value); }
-            public float angle { get => p.Get("shape.angle", 25f); set => p.Set("shape.angle", value); }
-            public float radius { get => p.Get("shape.radius", 1f); set => p.Set("shape.radius", value); }
+            public ParticleSystemShapeType shapeType { set => p.Set("shape.shapeType", value); }
+            public float angle { set => p.Set("shape.angle", value); }
+            public float radius { set => p.Set("shape.radius", value); }
         }
         public struct SizeOverLifetimeModule
         {
             readonly ParticleSystem p; internal SizeOverLifetimeModule(ParticleSystem p) { this.p = p; }
-            public bool enabled { get => p.Get("size.enabled", false); set => p.Set("size.enabled", value); }
-            public MinMaxCurve size { get => p.Get("size.size", new MinMaxCurve(1)); set => p.Set("size.size", value); }
+            public bool enabled { set => p.Set("size.enabled", value); }
+            public MinMaxCurve size { set => p.Set("size.size", value); }
         }
         public struct CollisionModule
         {
             readonly ParticleSystem p; internal CollisionModule(ParticleSystem p) { this.p = p; }
-            public bool enabled { get => p.Get("collision.enabled", false); set => p.Set("collision.enabled", value); }
-            public ParticleSystemCollisionType type { get => p.Get("collision.type", ParticleSystemCollisionType.Planes); set => p.Set("collision.type", value); }
-            public LayerMask collidesWith { get => p.Get("collision.collidesWith", (LayerMask)(-1)); set => p.Set("collision.collidesWith", value); }
-            public MinMaxCurve lifetimeLoss { get => p.Get("collision.lifetimeLoss", new MinMaxCurve(0)); set => p.Set("collision.lifetimeLoss", value); }
+            public bool enabled { set => p.Set("collision.enabled", value); }
+            public ParticleSystemCollisionType type { set => p.Set("collision.type", value); }
+            public LayerMask collidesWith { set => p.Set("collision.collidesWith", value); }
+            public MinMaxCurve lifetimeLoss { set => p.Set("collision.lifetimeLoss", value); }
         }
     }
     public sealed class ParticleSystemRenderer : Renderer { }
@@ -148,18 +146,6 @@ namespace UnityEngine
     {
         readonly Keyframe[] k;
         public AnimationCurve(params Keyframe[] keys) { k = keys.OrderBy(x => x.time).ToArray(); }
-        public int length => k.Length;
-        public Keyframe this[int i] => k[i];
-        // Cubic Hermite between keys with their tangents; clamped outside.
-        public float Evaluate(float t)
-        {
-            if (k.Length == 0) return 0;
-            if (t <= k[0].time) return k[0].value;
-            if (t >= k[k.Length - 1].time) return k[k.Length - 1].value;
-            int i = 1; while (k[i].time < t) i++;
-            Keyframe a = k[i - 1], b = k[i]; float dt = b.time - a.time, s = (t - a.time) / dt, s2 = s * s, s3 = s2 * s;
-            return (2 * s3 - 3 * s2 + 1) * a.value + (s3 - 2 * s2 + s) * a.outTangent * dt + (-2 * s3 + 3 * s2) * b.value + (s3 - s2) * b.inTangent * dt;
-        }
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1)
         {
             float tan = t1 != t0 ? (v1 - v0) / (t1 - t0) : 0;
@@ -167,33 +153,11 @@ namespace UnityEngine
         }
     }
 
-    // Clips hold Transform curves by relative path and property ("m_LocalPosition.x", "m_LocalScale.y",
-    // "localEulerAngles.z", "m_LocalRotation.w"); SampleAnimation poses the object at a time. Blank clips pose nothing.
+    // Clips are blank (no curves): 0 s long, and SampleAnimation poses nothing.
     public sealed class AnimationClip : Object
     {
-        readonly List<(string path, string prop, AnimationCurve curve)> curves = new List<(string, string, AnimationCurve)>();
-        public float length => curves.Count == 0 ? 0 : curves.Max(c => c.curve.length > 0 ? c.curve[c.curve.length - 1].time : 0);
-        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve) { curves.RemoveAll(c => c.path == relativePath && c.prop == propertyName); curves.Add((relativePath, propertyName, curve)); }
-        public void SampleAnimation(GameObject go, float time)
-        {
-            foreach (var g in curves.GroupBy(c => c.path))
-            {
-                var t = go.transform;
-                foreach (var part in g.Key.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
-                    t = t ? Enumerable.Range(0, t.childCount).Select(t.GetChild).FirstOrDefault(c => c.name == part) : null;
-                if (!t) continue;
-                Vector3 p = t.localPosition, s = t.localScale, e = t.localRotation.eulerAngles; var q = t.localRotation; bool euler = false;
-                foreach (var c in g)
-                {
-                    float v = c.curve.Evaluate(time); int axis = "xyzw".IndexOf(c.prop[c.prop.Length - 1]);
-                    if (c.prop.StartsWith("m_LocalPosition")) p[axis] = v;
-                    else if (c.prop.StartsWith("m_LocalScale")) s[axis] = v;
-                    else if (c.prop.StartsWith("localEulerAngles")) { e[axis] = v; euler = true; }
-                    else if (c.prop.StartsWith("m_LocalRotation")) q[axis] = v;
-                }
-                t.localPosition = p; t.localScale = s; t.localRotation = euler ? Quaternion.Euler(e) : q;
-            }
-        }
+        public float length => 0;
+        public void SampleAnimation(GameObject go, float time) { }
     }
 
     public enum AnimationCullingType { AlwaysAnimate, BasedOnRenderers }
@@ -207,25 +171,20 @@ namespace UnityEngine
         List<AnimationState> states = new List<AnimationState>();
         public AnimationCullingType cullingType;
         public IEnumerator GetEnumerator() => states.ToArray().GetEnumerator();
-        public void AddClip(AnimationClip c, string name) { states.RemoveAll(s => s.name == name); states.Add(new AnimationState { name = name, clip = c }); }
         public void Stop() { }
-        internal override void AfterClone() => states = states.Select(s => new AnimationState { name = s.name, clip = s.clip }).ToList();
     }
 
-    public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips = new AnimationClip[0]; }
-    // States are the controller's clips, by name hash.
+    // No controller: the animator has no states.
     public sealed class Animator : Behaviour
     {
-        public RuntimeAnimatorController runtimeAnimatorController;
-        public int currentStateHash { get; private set; }
         public static int StringToHash(string name)
         {
             uint crc = 0xFFFFFFFF;
             foreach (byte b in Encoding.UTF8.GetBytes(name ?? "")) { crc ^= b; for (int i = 0; i < 8; i++) crc = (crc >> 1) ^ (0xEDB88320 & (uint)-(int)(crc & 1)); }
             return (int)~crc;
         }
-        public bool HasState(int layer, int stateID) => runtimeAnimatorController && runtimeAnimatorController.animationClips.Any(c => c && StringToHash(c.name) == stateID);
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) => currentStateHash = stateHashName;
+        public bool HasState(int layer, int stateID) => false;
+        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) { }
     }
 
     // The placeholder bundle is a text file listing one asset path per line. LoadAsset gives a blank asset of the

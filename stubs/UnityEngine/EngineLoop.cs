@@ -28,8 +28,6 @@ namespace UnityEngine
         sealed class Scope : IDisposable { bool done; public void Dispose() { if (!done) { done = true; prefabDepth--; } } }
         internal static bool BuildingPrefabs => prefabDepth > 0;
         public static T InstantiatePrefab<T>(T original) where T : Object { using (Prefabs()) return Object.Instantiate(original); }
-        public static void MakePrefab(GameObject go) { if (go) MoveScene(go, false); }
-        public static bool IsPrefab(GameObject go) => go != null && !go.inScene;
 
         // One frame: Start for new behaviours; the fixed steps the accumulated time allows (FixedUpdate);
         // Update, coroutines, LateUpdate, OnGUI (GUI.Drawn cleared first); then end-of-frame destruction.
@@ -282,21 +280,20 @@ namespace UnityEngine
         internal static void Reset() { t = ft = ut = 0; dt = 0; scale = 1; fdt = 0.02f; frames = 0; inFixed = false; }
     }
 
-    // Keys are set by the start program; GetKeyDown/GetKeyUp hold for the frame after the change.
+    // Keys are set by the start program; GetKeyDown holds for the frame after the press.
     public static class Input
     {
-        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), pressed = new HashSet<KeyCode>(), released = new HashSet<KeyCode>();
-        static HashSet<KeyCode> down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), pressed = new HashSet<KeyCode>();
+        static HashSet<KeyCode> down = new HashSet<KeyCode>();
         public static void SetKey(KeyCode key, bool isDown)
         {
             if (isDown) { if (held.Add(key)) pressed.Add(key); }
-            else if (held.Remove(key)) released.Add(key);
+            else held.Remove(key);
         }
-        internal static void BeginFrame() { down = new HashSet<KeyCode>(pressed); up = new HashSet<KeyCode>(released); pressed.Clear(); released.Clear(); }
-        internal static void Reset() { held.Clear(); pressed.Clear(); released.Clear(); down.Clear(); up.Clear(); }
+        internal static void BeginFrame() { down = new HashSet<KeyCode>(pressed); pressed.Clear(); }
+        internal static void Reset() { held.Clear(); pressed.Clear(); down.Clear(); }
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
     }
 
     public static class Debug

@@ -1,6 +1,4 @@
 // Stand-in for Unity (UnityEngine.Rendering, .Rendering.PostProcessing, .UI, .AddressableAssets, Canvas): plain data holders.
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -18,16 +16,12 @@ namespace UnityEngine.Rendering
     public enum IndexFormat { UInt16, UInt32 }
     public enum CameraEvent { BeforeForwardOpaque = 10, AfterForwardOpaque = 11, BeforeForwardAlpha = 16, AfterForwardAlpha = 17 }
 
-    // Records the draws added to it.
     public sealed class CommandBuffer
     {
-        public struct Draw { public Mesh mesh; public Matrix4x4 matrix; public Material material; public int submesh, pass; }
         public string name = "";
-        public readonly List<Draw> draws = new List<Draw>();
-        public void Clear() => draws.Clear();
-        public void Release() => draws.Clear();
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass, MaterialPropertyBlock properties = null)
-            => draws.Add(new Draw { mesh = mesh, matrix = matrix, material = material, submesh = submeshIndex, pass = shaderPass });
+        public void Clear() { }
+        public void Release() { }
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass, MaterialPropertyBlock properties = null) { }
     }
 }
 

@@ -9,7 +9,6 @@ namespace UnityEngine.Networking
     {
         public NetworkInstanceId(uint value) { Value = value; }
         public uint Value { get; }
-        public bool IsEmpty() => Value == 0;
         public override string ToString() => Value.ToString();
     }
 

@@ -21,5 +21,3 @@ void StandInSetPadState(uint32_t index, uint16_t buttons, uint8_t leftTrigger, u
     p->buttons = buttons; p->leftTrigger = leftTrigger; p->rightTrigger = rightTrigger;
     connected[index] = 1;
 }
-
-void StandInDisconnectPad(uint32_t index) { if (index < 4) connected[index] = 0; }
