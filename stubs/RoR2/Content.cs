@@ -96,7 +96,9 @@ namespace RoR2
             var modelBase = Child("ModelBase", go.transform, Vector3.down * (height * 0.5f));
             var model = Child("mdlMerc", modelBase.transform, Vector3.zero);
             var mesh = Child("MercMesh", model.transform, Vector3.up * (height * 0.5f));
-            mesh.AddComponent<MeshFilter>();
+            var shape = GameObject.CreatePrimitive(PrimitiveType.Capsule); // the Merc's visible surface: a capsule of the collider's size
+            mesh.AddComponent<MeshFilter>().sharedMesh = shape.GetComponent<MeshFilter>().sharedMesh;
+            UnityEngine.Object.DestroyImmediate(shape);
             var renderer = mesh.AddComponent<MeshRenderer>();
             var characterModel = model.AddComponent<CharacterModel>();
             characterModel.baseRendererInfos = new[] { new CharacterModel.RendererInfo { renderer = renderer } };
