@@ -19,7 +19,7 @@ namespace Host
 {
     public sealed class Game
     {
-        public const string Usage = "commands: key <KeyCode> down|up · pad <mask> [<lt> <rt>] · button <skill1|skill2|skill3|skill4|jump|sprint|equipment|ping> down|up · aim <x> <y> <z> · move <x> <z> · spawn <ground|flying> <x> <y> <z> · box <x> <y> <z> <sx> <sy> <sz> · peer on|off · wait <seconds> · show · quit";
+        public const string Usage = "commands: key <KeyCode> down|up · pad <mask> [<lt> <rt>] · button <skill1|skill2|skill3|skill4|jump|sprint|equipment|ping> down|up · aim <x> <y> <z> · move <x> <z> · spawn <ground|flying> <x> <y> <z> [health] · spawn ally <x> <y> <z> · skin <index> · option <name> <value> · box <x> <y> <z> <sx> <sy> <sz> · peer on|off · wait <seconds> · show · quit";
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         static LogCapture capture;
 
@@ -34,7 +34,7 @@ namespace Host
         public List<CharacterMaster> Enemies { get; } = new List<CharacterMaster>();
         readonly HashSet<string> heardFiles = new HashSet<string>();
         int netShown;
-        GameObject flyerMaster;
+        GameObject flyerMaster, allyMaster;
 
         [DllImport("libc", EntryPoint = "setenv")] static extern int SetEnv(string name, string value, int overwrite);
         [DllImport("xinput1_4.dll", EntryPoint = "StandInSetPadState")] static extern void SetPadState(uint index, ushort buttons, byte lt, byte rt);
@@ -82,6 +82,7 @@ namespace Host
             Survivor = ContentAddition.Survivors.LastOrDefault();
             if (!Survivor) throw new InvalidOperationException("The plug-in registered no survivor:\n" + capture.Peek());
 
+            UnityEngine.Object.Instantiate(Survivor.displayPrefab); // the character-select preview, as the select screen builds it
             new GameObject("Run").AddComponent<Run>();
             Box(new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f)).name = "Stage";
             PlayerMaster = PlayerCharacterMasterController.SpawnLocalPlayer(Survivor.bodyPrefab, Vector3.up, Quaternion.identity);
@@ -106,8 +107,14 @@ namespace Host
                         Aim(V(a, 1)); return "";
                     case "move" when a.Length == 3:
                         Move(F(a[1]), F(a[2])); return "";
-                    case "spawn" when a.Length == 5 && (a[1] == "ground" || a[1] == "flying"):
-                        var enemy = Spawn(a[1] == "flying", V(a, 2)); return "spawned " + enemy.name + " at " + P(enemy.transform.position);
+                    case "spawn" when (a.Length == 5 || a.Length == 6) && (a[1] == "ground" || a[1] == "flying"):
+                        var enemy = Spawn(a[1] == "flying", V(a, 2), a.Length == 6 ? F(a[5]) : 0f); return "spawned " + enemy.name + " at " + P(enemy.transform.position);
+                    case "spawn" when a.Length == 5 && a[1] == "ally":
+                        var ally = Ally(V(a, 2)); return "spawned " + ally.name + " at " + P(ally.transform.position);
+                    case "skin" when a.Length == 2:
+                        Player.skinIndex = uint.Parse(a[1], Inv); return "";
+                    case "option" when a.Length >= 3:
+                        return Option(string.Join(" ", a, 1, a.Length - 2), a[a.Length - 1]);
                     case "box" when a.Length == 7:
                         Box(V(a, 1), V(a, 4)); return "";
                     case "peer" when a.Length == 2 && (a[1] == "on" || a[1] == "off"):
@@ -137,8 +144,8 @@ namespace Host
         public void Peer(bool on) => NetworkingAPI.RemotePeer = on;
         public void Wait(float seconds) => EngineLoop.Run(seconds);
 
-        // An enemy on the monster team with the simple AI master; a flyer hovers (no gravity) under a name the mod knows as a flyer.
-        public CharacterBody Spawn(bool flying, Vector3 position)
+        // An enemy on the monster team with the simple AI master; a flyer hovers (no gravity) under a name the mod knows as a flyer. A health above 0 is its max health.
+        public CharacterBody Spawn(bool flying, Vector3 position, float health = 0f)
         {
             var master = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/MercMonsterMaster");
             if (flying)
@@ -158,7 +165,35 @@ namespace Host
             var summoned = new MasterSummon { masterPrefab = master, position = position, rotation = Quaternion.identity, teamIndexOverride = TeamIndex.Monster }.Perform();
             if (!summoned) throw new ArgumentException("the summon failed");
             Enemies.Add(summoned);
+            var spawned = summoned.GetBody();
+            if (health > 0f) { spawned.baseMaxHealth = health; spawned.healthComponent.health = spawned.maxHealth; }
+            return spawned;
+        }
+
+        // A teammate: the survivor's body with the simple AI master, on the player's team.
+        public CharacterBody Ally(Vector3 position)
+        {
+            if (!allyMaster)
+                using (EngineLoop.Prefabs())
+                {
+                    allyMaster = UnityEngine.Object.Instantiate(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/MercMonsterMaster"));
+                    allyMaster.name = "DiavoloAllyMaster";
+                    allyMaster.GetComponent<CharacterMaster>().bodyPrefab = Survivor.bodyPrefab;
+                }
+            var summoned = new MasterSummon { masterPrefab = allyMaster, position = position, rotation = Quaternion.identity, teamIndexOverride = TeamIndex.Player }.Perform();
+            if (!summoned) throw new ArgumentException("the summon failed");
             return summoned.GetBody();
+        }
+
+        // Sets one Mod Options entry through its config entry, as the page does; a greyed-out option stays as it is.
+        public string Option(string name, string value)
+        {
+            var option = RiskOfOptions.ModSettingsManager.Options.FirstOrDefault(o => string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (option == null) throw new ArgumentException("no option " + name);
+            if (option.Disabled) return option + ": not changed";
+            var entry = option.ConfigEntry;
+            entry.BoxedValue = entry.SettingType.IsEnum ? Enum.Parse(entry.SettingType, value, true) : Convert.ChangeType(value, entry.SettingType, Inv);
+            return option.ToString();
         }
 
         // World geometry: a box collider on the world layer.
@@ -179,7 +214,7 @@ namespace Host
                 if (!body) continue;
                 var hc = body.healthComponent;
                 var team = body.teamComponent ? body.teamComponent.teamIndex.ToString() : "-";
-                s.AppendLine(string.Format(Inv, "body {0} [{1}] at {2} health {3:0.#}/{4:0.#}{5}{6}", body.name, team, P(body.transform.position),
+                s.AppendLine(string.Format(Inv, "body {0} [{1}] at {2} velocity {3} health {4:0.#}/{5:0.#}{6}{7}", body.name, team, P(body.transform.position), P(body.characterMotor ? body.characterMotor.velocity : Vector3.zero),
                     hc ? hc.health : 0f, hc ? hc.fullHealth : 0f, body.characterMotor && body.characterMotor.isGrounded ? " grounded" : "", body == Player ? " (local player)" : ""));
                 var buffs = string.Join(", ", body.activeBuffs.Select(b => b.Value > 1 ? b.Key.name + " x" + b.Value : b.Key.name));
                 s.AppendLine("  buffs: " + (buffs.Length > 0 ? buffs : "none"));
@@ -187,6 +222,12 @@ namespace Host
                 var skills = body.GetComponents<GenericSkill>();
                 if (skills.Length > 0) s.AppendLine("  skills: " + string.Join(", ", skills.Select(k => string.Format(Inv, k.stock > 0 ? "{0} {1}/{2}" : "{0} {1}/{2} ({3:0.0}s)", k.skillName, k.stock, k.maxStock, k.cooldownRemaining))));
             }
+            var others = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => !t.parent && !t.GetComponent<CharacterBody>()).GroupBy(t => t.name).OrderBy(g => g.Key, StringComparer.Ordinal);
+            s.AppendLine("objects: " + string.Join(", ", others.Select(g => g.Count() > 1 ? g.Key + " x" + g.Count() : g.Key)));
+            s.AppendLine("graphics (" + Graphics.Drawn.Count + " drawn last frame):");
+            foreach (var d in Graphics.Drawn) s.AppendLine("  " + (d.mesh ? d.mesh.name : "-") + " with " + (d.material ? d.material.name : "-") + " at " + P(new Vector3(d.matrix.m03, d.matrix.m13, d.matrix.m23)));
+            s.AppendLine("options:");
+            foreach (var o in RiskOfOptions.ModSettingsManager.Options) s.AppendLine("  " + o);
             s.AppendLine("hud (" + GUI.Drawn.Count + " drawn last frame):");
             foreach (var d in GUI.Drawn) s.AppendLine("  " + d);
             var files = Directory.Exists(AudioFolder) ? Directory.GetFiles(AudioFolder, "*.wav").OrderBy(f => f, StringComparer.Ordinal).ToArray() : new string[0];
