@@ -38,6 +38,7 @@ namespace Host
 
         [DllImport("libc", EntryPoint = "setenv")] static extern int SetEnv(string name, string value, int overwrite);
         [DllImport("xinput1_4.dll", EntryPoint = "StandInSetPadState")] static extern void SetPadState(uint index, ushort buttons, byte lt, byte rt);
+        [DllImport("winmm.dll", EntryPoint = "StandInAdvanceAudio")] static extern void AdvanceAudio(double seconds);
 
         // Loads the plug-in and builds the stage: Run, ground, the local player as the registered survivor at the origin.
         public static Game Start(string folder = null)
@@ -142,7 +143,15 @@ namespace Host
         public void Aim(Vector3 direction) => PlayerCharacterMasterController.SetNativeAim(direction);
         public void Move(float x, float z) => PlayerCharacterMasterController.SetNativeMove(new Vector3(x, 0f, z));
         public void Peer(bool on) => NetworkingAPI.RemotePeer = on;
-        public void Wait(float seconds) => EngineLoop.Run(seconds);
+        // Frame by frame; after each frame the audio device has played for the frame's time (the stand-in device off Windows).
+        public void Wait(float seconds)
+        {
+            for (int i = 0, frames = (int)Math.Ceiling(seconds * 50f - 1e-3); i < frames; i++)
+            {
+                EngineLoop.Run(1f / 50f); // one frame
+                if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) AdvanceAudio(1f / 50f);
+            }
+        }
 
         // An enemy on the monster team with the simple AI master; a flyer hovers (no gravity) under a name the mod knows as a flyer. A health above 0 is its max health.
         public CharacterBody Spawn(bool flying, Vector3 position, float health = 0f)

@@ -11,7 +11,8 @@ typedef struct { uint16_t tag, channels; uint32_t rate, bytesPerSecond; uint16_t
 #pragma pack(pop)
 typedef struct { char *data; uint32_t length, recorded; uintptr_t user; uint32_t flags, loops; void *next; uintptr_t reserved; } Header;
 typedef struct { uint32_t type, value, reserved; } Position; /* MMTIME: type, then an 8-byte union */
-typedef struct Stream { struct Stream *next; Format format; FILE *file; uint32_t bytes; int paused; } Stream;
+/* queue: written buffers not yet done, chained through their next field; played: bytes played since open or reset; finished: bytes of the buffers done since then */
+typedef struct Stream { struct Stream *next; Format format; FILE *file; uint32_t bytes; int paused; Header *queue; double played; uint32_t queued, finished; } Stream;
 
 static Stream *streams;
 static unsigned opened;
@@ -66,23 +67,54 @@ uint32_t waveOutWrite(void *device, Header *h, uint32_t size) {
     if (s->file && h->length) { fwrite(h->data, 1, h->length, s->file); }
     s->bytes += h->length;
     if (s->file) sizes(s);
-    h->flags = (h->flags | WHDR_DONE) & ~WHDR_INQUEUE; /* the device plays the whole buffer at once */
+    h->flags = (h->flags | WHDR_INQUEUE) & ~WHDR_DONE;
+    h->next = NULL;
+    if (!s->queue) s->queue = h;
+    else { Header *last = s->queue; while (last->next) last = last->next; last->next = h; }
+    s->queued += h->length;
     return NOERROR;
+}
+
+/* Marks the queued buffers that have played up to their end as done and takes them off the queue. */
+static void retire(Stream *s) {
+    while (s->queue && s->finished + s->queue->length <= s->played) {
+        Header *h = s->queue; s->queue = h->next;
+        s->finished += h->length;
+        h->flags = (h->flags | WHDR_DONE) & ~WHDR_INQUEUE;
+    }
+}
+
+/* The device's clock, advanced by the start program each engine frame: every stream that is not paused plays what it has queued for that many seconds. */
+void StandInAdvanceAudio(double seconds) {
+    for (Stream *s = streams; s; s = s->next)
+        if (!s->paused && seconds > 0) {
+            s->played += seconds * s->format.bytesPerSecond;
+            if (s->played > s->queued) s->played = s->queued;
+            retire(s);
+        }
 }
 
 uint32_t waveOutGetPosition(void *device, Position *p, uint32_t size) {
     Stream *s = find(device);
     if (!s) return INVALHANDLE;
     if (!p || size < sizeof *p) return INVALPARAM;
-    if (p->type == 2) p->value = s->bytes / s->format.align;
-    else if (p->type == 1) p->value = (uint32_t)((uint64_t)s->bytes * 1000 / s->format.bytesPerSecond);
-    else { p->type = 4; p->value = s->bytes; }
+    uint32_t played = (uint32_t)s->played / s->format.align * s->format.align;
+    if (p->type == 2) p->value = played / s->format.align;
+    else if (p->type == 1) p->value = (uint32_t)((uint64_t)played * 1000 / s->format.bytesPerSecond);
+    else { p->type = 4; p->value = played; }
     return NOERROR;
 }
 
 uint32_t waveOutPause(void *device) { Stream *s = find(device); if (!s) return INVALHANDLE; s->paused = 1; return NOERROR; }
 uint32_t waveOutRestart(void *device) { Stream *s = find(device); if (!s) return INVALHANDLE; s->paused = 0; return NOERROR; }
-uint32_t waveOutReset(void *device) { Stream *s = find(device); if (!s) return INVALHANDLE; s->paused = 0; return NOERROR; }
+/* Stops: the pending buffers are done and the position starts again from zero. */
+uint32_t waveOutReset(void *device) {
+    Stream *s = find(device);
+    if (!s) return INVALHANDLE;
+    s->played = s->queued; retire(s);
+    s->played = s->queued = s->finished = 0; s->paused = 0;
+    return NOERROR;
+}
 
 uint32_t waveOutUnprepareHeader(void *device, Header *h, uint32_t size) {
     if (!find(device)) return INVALHANDLE;
