@@ -45,7 +45,7 @@ namespace RoR2
                 health.TakeDamage(info);
                 GlobalEventManager.instance.OnHitEnemy(info, health.gameObject);
                 GlobalEventManager.instance.OnHitAll(info, health.gameObject);
-                return;
+                if ((stopperMask & (1 << box.gameObject.layer)) != 0) return;
             }
         }
     }
