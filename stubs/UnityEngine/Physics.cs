@@ -115,8 +115,17 @@ namespace UnityEngine
                 if (tmin > tmax) return 0;
             }
             if (tmax < 0) return 0;
-            if (tmin < 0) return 2;
-            t = tmin; return 1;
+            if (tmin >= 0) { t = tmin; return 1; }
+            // The origin is inside the grown box: inside only when it is within r of the box (rounded edges and corners);
+            // else it lies off a corner or edge, and steps on by the gap until the sphere touches the box or leaves the grown box.
+            if (Distance(o) <= r + 1e-4f) return 2;
+            for (int i = 0; i < 64 && t <= tmax; i++)
+            {
+                var p = o + d * t; float gap = Distance(p) - r;
+                if (gap <= 1e-4f) { normal = (p - ClosestPoint(p)).normalized; return 1; }
+                t += gap;
+            }
+            return 0;
         }
     }
 
