@@ -19,6 +19,7 @@ namespace Host
                 catch (Exception e) { output = "error: " + e; }
                 if (output.Length > 0) stdout.WriteLine(output);
             }
+            UnityEngine.EngineLoop.Quit();
             stdout.Flush();
             return 0;
         }
