@@ -148,7 +148,7 @@ namespace Host
         {
             for (int i = 0, frames = (int)Math.Ceiling(seconds * 50f - 1e-3); i < frames; i++)
             {
-                EngineLoop.Run(1f / 50f); // one frame
+                EngineLoop.Frame(1f / 50f);
                 if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) AdvanceAudio(1f / 50f);
             }
         }
