@@ -93,7 +93,7 @@ namespace RoR2
         public bool filterByLoS = true;
         public Vector3 searchOrigin, searchDirection = Vector3.forward;
         public SortMode sortMode = SortMode.Distance;
-        public float minDistanceFilter, maxDistanceFilter = float.PositiveInfinity, maxAngleFilter = 180f;
+        public float maxDistanceFilter = float.PositiveInfinity, maxAngleFilter = 180f;
         readonly List<(HurtBox box, float distance, float angle)> candidates = new List<(HurtBox, float, float)>();
 
         public void RefreshCandidates()
@@ -105,7 +105,7 @@ namespace RoR2
                 if (!health || !health.alive || !teamMaskFilter.HasTeam(box.teamIndex)) continue;
                 var to = box.transform.position - searchOrigin;
                 float distance = to.magnitude, angle = Vector3.Angle(searchDirection, to);
-                if (distance < minDistanceFilter || distance > maxDistanceFilter || angle > maxAngleFilter) continue;
+                if (distance > maxDistanceFilter || angle > maxAngleFilter) continue;
                 if (filterByLoS && Physics.Linecast(searchOrigin, box.transform.position, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
                 candidates.Add((box, distance, angle));
             }
