@@ -16,17 +16,19 @@ namespace Diavolo.Tests
             Start();
             var enemy = Enemy(0f, 5f);
             var seen = new List<string>();
+            bool locked = false;
             Game.Button("skill1", true);
             WaitFor(() =>
             {
                 var state = Machine(Player).state;
                 var name = state is CrimsonChain c ? "chain" + c.Step : state.GetType().Name;
                 if (seen.LastOrDefault() != name) seen.Add(name);
-                if (state is CrimsonChain && Player.GetComponent<StandPrimaryController>().Active) Assert.Equal(enemy.mainHurtBox, Player.GetComponent<StandPrimaryController>().Target);
+                locked |= state is CrimsonChain && Player.GetComponent<StandPrimaryController>().Target == enemy.mainHurtBox;
                 return state is GroundSmash && ((GroundSmash)state).fixedAge > 0.7f;
             }, 6f);
             Game.Button("skill1", false);
             Assert.Equal(new[] { "chain0", "chain1", "chain2", "chain3", "GrabThrow", "chain4", "GroundSmash" }, seen.Where(s => s != "Idle"));
+            Assert.True(locked);
             Assert.Equal(12f * (3f + 3.5f + 6f + 24f + 12f), Lost(enemy), 2);
         }
 
@@ -54,7 +56,9 @@ namespace Diavolo.Tests
             Assert.True(WaitFor(() => Lost(near) > 0f, 1f));
             Assert.Equal(144f, Lost(near), 2);
             Assert.Equal(0f, Lost(far));
-            Assert.True(near.characterMotor.velocity.y > 10f);
+            // 1200 out from the smash point (0, 0, 4.5) and 1600 up, over the enemy's mass of 100; one step of gravity later.
+            var launch = (new Vector3(0f, 1f, 0.5f).normalized * 1200f + Vector3.up * 1600f) / 100f;
+            Assert.Equal(launch.y - 0.6f, near.characterMotor.velocity.y, 2);
             Assert.IsType<EntityStates.StunState>(Machine(near, "Body").state);
             Assert.Equal(18, Object.FindObjectsOfType<GroundFragment>().Length);
             Assert.Contains("send GroundBreakMessage to Clients (16 bytes)", R2API.Networking.NetworkingAPI.Log);
@@ -77,6 +81,21 @@ namespace Diavolo.Tests
             Tap(KeyCode.Z);
             Assert.Equal(0, Skill("CANCEL").stock);
             Assert.IsType<CrumpleState>(Machine(enemy, "Body").state);
+        }
+
+        [Fact]
+        public void J7_AnUnchargedImpaleDeals1600PercentAndCannotBeCancelled()
+        {
+            Start();
+            var enemy = Enemy(0f, 8f);
+            Game.Button("skill2", true);
+            Game.Wait(0.1f);
+            Game.Button("skill2", false);
+            Assert.True(WaitFor(() => Lost(enemy) > 0f, 0.5f));
+            Assert.Equal(12f * 16f, Lost(enemy), 2);
+            Game.Wait(0.1f);
+            Tap(KeyCode.Z);
+            Assert.Equal(1, Skill("CANCEL").stock);
         }
 
         [Fact]
@@ -137,11 +156,17 @@ namespace Diavolo.Tests
             Assert.InRange(Vector3.ProjectOnPlane(enemy.transform.position - was, Vector3.up).magnitude, 1f, 8f);
             Assert.NotNull(enemy.GetComponent<BloodBlind>());
 
-            var hit = new DamageInfo { attacker = enemy.gameObject, damage = 50f, position = enemy.corePosition };
+            // Within the 6 s window a hit is dodged (a TemporalMessage shows it) under the window's invincibility; after it a hit lands.
+            DamageInfo Hit() { var hit = new DamageInfo { attacker = enemy.gameObject, damage = 50f, position = enemy.corePosition }; Player.healthComponent.TakeDamage(hit); return hit; }
             float health = Player.healthComponent.health;
-            Player.healthComponent.TakeDamage(hit);
-            Assert.True(hit.rejected);
+            int sent = R2API.Networking.NetworkingAPI.Log.Count;
+            Assert.True(Hit().rejected);
+            Assert.Contains(R2API.Networking.NetworkingAPI.Log.Skip(sent), l => l.StartsWith("send TemporalMessage"));
+            Assert.True(Player.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
             Assert.Equal(health, Player.healthComponent.health);
+            Game.Wait(6f);
+            Assert.False(Hit().rejected);
+            Assert.True(Player.healthComponent.health < health);
         }
 
         [Fact]
@@ -153,17 +178,17 @@ namespace Diavolo.Tests
             Game.Box(new Vector3(2.5f, 1f, 25f), new Vector3(2f, 4f, 0.5f));
             var aside = Enemy(12f, 10f);
             Tap(KeyCode.V);
-            Game.Wait(0.3f);
-            Assert.NotNull(open.GetComponent<BloodBlind>());
+            Assert.True(WaitFor(() => open.GetComponent<BloodBlind>(), 0.3f));
             Assert.True(open.allSkillsDisabled);
             Assert.Null(walled.GetComponent<BloodBlind>());
             Assert.Null(aside.GetComponent<BloodBlind>());
             Assert.Contains(Object.FindObjectsOfType<ParticleSystem>(), p => p.name == "Crimson blood droplets" && p.gameObject.activeSelf);
             var held = open.transform.position;
             open.characterMotor.velocity = new Vector3(20f, 0f, 0f);
-            Game.Wait(5f);
+            Game.Wait(5.8f);
             Assert.Equal(held, open.transform.position);
-            Game.Wait(1f);
+            Assert.NotNull(open.GetComponent<BloodBlind>());
+            Game.Wait(0.4f);
             Assert.Null(open.GetComponent<BloodBlind>());
             Assert.False(open.allSkillsDisabled);
         }

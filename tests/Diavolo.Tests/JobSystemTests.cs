@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using R2API.Networking;
+using R2API.Networking.Interfaces;
 using RoR2;
 using UnityEngine;
 using Xunit;
@@ -61,9 +62,13 @@ namespace Diavolo.Tests
             Game.Pad(128);
             Game.Button("skill1", true);
             Game.Button("jump", true);
+            Game.Button("sprint", true);
+            Game.Button("equipment", true);
             Game.Wait(0.1f);
             Assert.False(Player.inputBank.skill1.down);
             Assert.False(Player.inputBank.jump.down);
+            Assert.False(Player.inputBank.sprint.down);
+            Assert.False(Player.inputBank.activateEquipment.down);
             Assert.IsNotType<CrimsonChain>(Machine(Player).state);
             Game.Pad(0);
             Game.Wait(0.1f);
@@ -169,6 +174,10 @@ namespace Diavolo.Tests
             Game.Wait(1f); // past the last frame
             Assert.False(Frame());
             Assert.True(Tint());
+            Game.Peer(true); // J22: a remote client's TimeOverlayMessage plays the frames again
+            new TimeOverlayMessage(Player.gameObject, 2).Send(NetworkDestination.Clients);
+            Game.Wait(0.1f);
+            Assert.True(Frame());
         }
 
         [Fact]
@@ -191,13 +200,38 @@ namespace Diavolo.Tests
             var received = NetworkingAPI.Log.Where(l => l.EndsWith(" on remote client")).Select(l => l.Split(' ')[1]).Distinct();
             Assert.Equal(NetworkingAPI.RegisteredMessageTypes.Select(t => t.Name).OrderBy(n => n), received.OrderBy(n => n));
             Assert.DoesNotContain(NetworkingAPI.Log, l => l.StartsWith("fail"));
+        }
 
-            // Without the remote client only the host's own pieces appear: its client skips what it already showed.
-            Game.Key(KeyCode.B, false);
-            Game.Peer(false);
-            Game.Wait(1.2f);
-            Tap(KeyCode.Q);
-            Assert.Equal(18, UnityEngine.Object.FindObjectsOfType<GroundFragment>().Length);
+        // Each handler acts on the remote client; the host's client skips what the server already did.
+        [Theory]
+        [InlineData("BarrageTarget")] [InlineData("BloodFx")] [InlineData("Temporal")] [InlineData("Ultimate")]
+        public void J22_EachHandlerActsOnTheRemoteClient(string kind)
+        {
+            Start();
+            var enemy = Enemy(0f, 6f);
+            Game.Peer(true);
+            switch (kind)
+            {
+                case "BarrageTarget": // the client's stand follows the target the server names
+                    Game.Key(KeyCode.B, true);
+                    Game.Wait(0.1f);
+                    var other = Enemy(3f, 8f);
+                    BarrageTargetMessage.Publish(Player.gameObject, other.mainHurtBox);
+                    Assert.Equal(other.mainHurtBox, Player.GetComponent<LocalStandCombat.StandPrimaryController>().Target);
+                    break;
+                case "BloodFx":
+                    new BloodFxMessage(enemy.corePosition, Vector3.up, true).Send(NetworkDestination.Clients);
+                    Assert.Contains(UnityEngine.Object.FindObjectsOfType<ParticleSystem>(), p => p.name == "Crimson blood droplets" && p.gameObject.activeSelf);
+                    break;
+                case "Temporal":
+                    new TemporalMessage(Player.gameObject, 0, new List<FateMark>()).Send(NetworkDestination.Clients);
+                    Assert.True(Player.GetComponent<TemporalController>().Erasing);
+                    break;
+                case "Ultimate":
+                    UltimateMessage.Broadcast(Player.gameObject, enemy.gameObject, 1, new[] { Vector3.zero, Vector3.right, Vector3.forward }, 2f, 1f);
+                    Assert.Equal(2 * 3, UnityEngine.Object.FindObjectsOfType<CrimsonSpikes>().Length); // the host's spikes and the remote client's
+                    break;
+            }
         }
     }
 }

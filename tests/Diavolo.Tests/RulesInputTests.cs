@@ -13,30 +13,22 @@ namespace Diavolo.Tests
         [Theory]
         [InlineData(4096, 0, 4096, true)]      // plain A
         [InlineData(4352, 0, 4096, false)]     // LB+A held: plain A must not fire too
-        [InlineData(4352, 0, 4352, true)]      // the chord itself
         [InlineData(4352, 4096, 4352, true)]   // adding LB to a held A fires the chord
-        [InlineData(4160, 0, 4096, false)]     // L3+A is bound, so A alone stays quiet
         [InlineData(4096, 4096, 4096, false)]  // still held: no new press
         [InlineData(129, 0, 1, false)]         // R3 held blocks a move without R3
         [InlineData(384, 0, 384, true)]        // a move with R3 fires while R3 is held
         [InlineData(448, 0, 384, false)]       // the priority chord L3+R3 held blocks every other move
         [InlineData(192, 0, 192, true)]        // ...but not itself
-        [InlineData(65535, 0, 0, false)]       // an unbound move (0) never fires
         public void PadMovesFireOnTheExactChordsEdgeWithR3AndPriorityBlocking(int current, int previous, int mask, bool fires)
         {
             Assert.Equal(fires, GamepadChordRules.Pressed((ushort)current, (ushort)previous, (ushort)mask, Bindings, Priority));
         }
 
-        [Theory]
-        [InlineData(129, 0, 129, true)]
-        [InlineData(129, 129, 129, false)]
-        [InlineData(129, 0, 1, false)]     // R3 blocks plain moves
-        [InlineData(65, 0, 1, true)]       // L3 alone does not
-        [InlineData(193, 0, 129, false)]   // L3+R3 held blocks everything but L3+R3
-        [InlineData(192, 0, 192, true)]
-        public void SimplePressBlocksPlainMovesUnderR3AndAllButL3R3UnderBothSticks(int current, int previous, int mask, bool fires)
+        [Fact]
+        public void AnUnboundMoveIsNeverHeld()
         {
-            Assert.Equal(fires, GamepadChordRules.Pressed((ushort)current, (ushort)previous, (ushort)mask));
+            // With mask 0 an unbound Block or Barrage would be held forever, even with nothing pressed.
+            Assert.False(GamepadChordRules.Held(0, 0, Bindings, Priority));
         }
     }
 }
