@@ -57,12 +57,6 @@ namespace UnityEngine
             }
         }
 
-        public static void Run(float seconds)
-        {
-            int frames = Math.Max(0, (int)Math.Ceiling(seconds * 50f - 1e-3));
-            for (int i = 0; i < frames; i++) Frame(1f / 50f);
-        }
-
         // Destroys every scene object at once and resets Time, Input, GUI records, Random and physics.
         public static void Reset()
         {
