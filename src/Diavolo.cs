@@ -157,7 +157,8 @@ public sealed class BloodBlind : MonoBehaviour
     }
     void FixedUpdate()
     {
-        if(!initialized)return;
+        // Once restored (Release, before Destroy takes effect at the end of the frame) it pins nothing more.
+        if(!initialized||restored)return;
         // Destroy runs OnDestroy, which restores the body, so a lock on a dead, missing or expired
         // body still unwinds.
         if(!body||!body.healthComponent||!body.healthComponent.alive||Time.time>=until){Destroy(this);return;}

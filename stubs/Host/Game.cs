@@ -34,7 +34,8 @@ namespace Host
         public List<CharacterMaster> Enemies { get; } = new List<CharacterMaster>();
         readonly HashSet<string> heardFiles = new HashSet<string>();
         int netShown;
-        GameObject flyerMaster, allyMaster;
+        GameObject flyerMaster, allyMaster, preview;
+        NetworkUser user;
 
         [DllImport("libc", EntryPoint = "setenv")] static extern int SetEnv(string name, string value, int overwrite);
         [DllImport("xinput1_4.dll", EntryPoint = "StandInSetPadState")] static extern void SetPadState(uint index, ushort buttons, byte lt, byte rt);
@@ -83,7 +84,10 @@ namespace Host
             Survivor = ContentAddition.Survivors.LastOrDefault();
             if (!Survivor) throw new InvalidOperationException("The plug-in registered no survivor:\n" + capture.Peek());
 
-            UnityEngine.Object.Instantiate(Survivor.displayPrefab); // the character-select preview, as the select screen builds it
+            // The character-select preview, as the select screen builds it for the local user, whose loadout holds the chosen skin.
+            preview = UnityEngine.Object.Instantiate(Survivor.displayPrefab);
+            user = new GameObject("NetworkUser").AddComponent<NetworkUser>(); user.gameObject.AddComponent<NetworkLoadout>();
+            preview.GetComponent<CharacterSelectSurvivorPreviewDisplayController>().networkUser = user;
             new GameObject("Run").AddComponent<Run>();
             Box(new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f)).name = "Stage";
             PlayerMaster = PlayerCharacterMasterController.SpawnLocalPlayer(Survivor.bodyPrefab, Vector3.up, Quaternion.identity);
@@ -113,7 +117,8 @@ namespace Host
                     case "spawn" when a.Length == 5 && a[1] == "ally":
                         var ally = Ally(V(a, 2)); return "spawned " + ally.name + " at " + P(ally.transform.position);
                     case "skin" when a.Length == 2:
-                        Player.skinIndex = uint.Parse(a[1], Inv); return "";
+                        Player.skinIndex = uint.Parse(a[1], Inv);
+                        user.networkLoadout.loadout.bodyLoadoutManager.SetSkinIndex(BodyCatalog.FindBodyIndex(Survivor.bodyPrefab), Player.skinIndex); return "";
                     case "option" when a.Length >= 3:
                         return Option(string.Join(" ", a, 1, a.Length - 2), a[a.Length - 1]);
                     case "box" when a.Length == 7:
@@ -233,6 +238,7 @@ namespace Host
             }
             var others = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => !t.parent && !t.GetComponent<CharacterBody>()).GroupBy(t => t.name).OrderBy(g => g.Key, StringComparer.Ordinal);
             s.AppendLine("objects: " + string.Join(", ", others.Select(g => g.Count() > 1 ? g.Key + " x" + g.Count() : g.Key)));
+            s.AppendLine("preview: " + string.Join(", ", Enumerable.Range(0, preview.transform.childCount).Select(preview.transform.GetChild).Where(t => t.gameObject.activeSelf).Select(t => t.name)));
             s.AppendLine("graphics (" + Graphics.Drawn.Count + " drawn last frame):");
             foreach (var d in Graphics.Drawn) s.AppendLine("  " + (d.mesh ? d.mesh.name : "-") + " with " + (d.material ? d.material.name : "-") + " at " + P(new Vector3(d.matrix.m03, d.matrix.m13, d.matrix.m23)));
             s.AppendLine("options:");

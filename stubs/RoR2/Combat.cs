@@ -30,7 +30,8 @@ namespace RoR2
         void FireSingle(Ray ray)
         {
             float distance = maxDistance;
-            if (Physics.Raycast(ray, out var wall, distance, stopperMask, QueryTriggerInteraction.Ignore)) distance = wall.distance;
+            bool walled = Physics.Raycast(ray, out var wall, distance, stopperMask, QueryTriggerInteraction.Ignore);
+            if (walled) distance = wall.distance;
             var hits = radius > 0f
                 ? Physics.SphereCastAll(ray, radius, distance, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide)
                 : Physics.RaycastAll(ray, distance, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
@@ -41,7 +42,10 @@ namespace RoR2
                 var box = hit.collider ? hit.collider.GetComponent<HurtBox>() : null;
                 var health = box ? box.healthComponent : null;
                 if (!health || !health.alive || health.gameObject == owner || !TeamMask.AreEnemies(team, TeamComponent.Of(health.gameObject))) continue;
-                var info = new DamageInfo { attacker = owner, inflictor = weapon, damage = damage, crit = isCrit, procCoefficient = procCoefficient, damageType = damageType, force = ray.direction * force, position = hit.distance > 0f ? hit.point : box.transform.position };
+                var point = hit.distance > 0f ? hit.point : box.transform.position;
+                // A thick strike's sphere reaches past the wall; what it touches beyond the wall is not hit.
+                if (walled && Vector3.Dot(point - ray.origin, ray.direction) > distance) continue;
+                var info = new DamageInfo { attacker = owner, inflictor = weapon, damage = damage, crit = isCrit, procCoefficient = procCoefficient, damageType = damageType, force = ray.direction * force, position = point };
                 health.TakeDamage(info);
                 GlobalEventManager.instance.OnHitEnemy(info, health.gameObject);
                 GlobalEventManager.instance.OnHitAll(info, health.gameObject);

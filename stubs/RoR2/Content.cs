@@ -163,6 +163,7 @@ namespace RoR2
         {
             internal readonly Dictionary<BodyIndex, uint> skins = new Dictionary<BodyIndex, uint>();
             public uint GetSkinIndex(BodyIndex bodyIndex) => skins.TryGetValue(bodyIndex, out var skin) ? skin : 0u;
+            public void SetSkinIndex(BodyIndex bodyIndex, uint skinIndex) => skins[bodyIndex] = skinIndex;
         }
     }
 

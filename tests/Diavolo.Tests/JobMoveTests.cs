@@ -83,6 +83,22 @@ namespace Diavolo.Tests
             Assert.IsType<CrumpleState>(Machine(enemy, "Body").state);
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void J7_AChargedImpaleLaunchesAFlyerOnReleaseAndOnPuttsunCancel(bool cancel)
+        {
+            Start();
+            var flyer = Game.Spawn(true, new Vector3(8f, 3f, 0f), 1000f);
+            Game.Aim(new Vector3(1f, 0.25f, 0f));
+            Game.Button("skill2", true);
+            Game.Wait(2.1f);
+            Game.Button("skill2", false);
+            Assert.True(WaitFor(() => flyer.GetComponent<BloodBlind>(), 0.5f));
+            if (cancel) Tap(KeyCode.Z);
+            Assert.True(WaitFor(() => flyer.characterMotor.velocity.y > 15f, 2f));
+        }
+
         [Fact]
         public void J7_AnUnchargedImpaleDeals1600PercentAndCannotBeCancelled()
         {
