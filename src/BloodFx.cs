@@ -59,8 +59,8 @@ public static class BloodFx
         shape.radius = thrown ? .06f : .12f;
         var size = ps.sizeOverLifetime; size.enabled = true;
         size.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0,1,1,0));
-        // Billboards, not individually collidable world entities.
-        var collision = ps.collision; collision.enabled = false; collision.type = ParticleSystemCollisionType.World;
+        // Droplets die where they meet the world.
+        var collision = ps.collision; collision.enabled = true; collision.type = ParticleSystemCollisionType.World;
         collision.collidesWith = RoR2.LayerIndex.world.mask; collision.lifetimeLoss = 1f;
         ps.GetComponent<ParticleSystemRenderer>().sharedMaterial = material;
         ps.Play(); go.GetComponent<BloodLifetime>().Expires = Time.time + 1.2f;

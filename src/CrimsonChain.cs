@@ -130,13 +130,13 @@ public static class CrimsonPose
         // from the law of cosines. For 0.3, 0.25 and reach 0.4 it is (0.09 − 0.0625 + 0.16)/0.8 ≈
         // 0.234, which puts the elbow about 0.188 off the line.
         float along=(upperLength*upperLength-lowerLength*lowerLength+reach*reach)/(2*reach);
-        // The bend hint picks the side the elbow bows toward. If the hint is parallel to the reach
-        // line, a sideways axis from world up is used instead.
+        // The bend hint picks the side the elbow bows toward. If the hint is nearly parallel to the
+        // reach line, a sideways axis from world up is used instead.
         Vector3 side=Vector3.ProjectOnPlane(bend,pole);
         side=
-            side.normalized;if(side.sqrMagnitude<.01f)side=
+            side.sqrMagnitude<.01f?
                
-                Vector3.Cross(pole,Vector3.up).normalized;
+                Vector3.Cross(pole,Vector3.up).normalized:side.normalized;
         Vector3 middle=origin+pole*along+side*Mathf.Sqrt(Mathf.Max(0,upperLength*upperLength-along*along));
         // The upper bone turns first, which moves the elbow and hand. The lower bone is then aimed
         // from the elbow's new position at the clamped reach point, so the order of the two

@@ -19,8 +19,7 @@ namespace Diavolo
             var axis = offset.normalized;
             float along = (upperLength * upperLength - lowerLength * lowerLength + distance * distance) / (2f * distance);
             var plane = UnityEngine.Vector3.ProjectOnPlane(bend, axis);
-            var direction = plane.normalized;
-            if (direction.sqrMagnitude < .01f) direction = UnityEngine.Vector3.Cross(axis, UnityEngine.Vector3.up).normalized;
+            var direction = plane.sqrMagnitude < .01f ? UnityEngine.Vector3.Cross(axis, UnityEngine.Vector3.up).normalized : plane.normalized;
             var elbow = shoulder + axis * along + direction * UnityEngine.Mathf.Sqrt(UnityEngine.Mathf.Max(0, upperLength * upperLength - along * along));
             upper.rotation = UnityEngine.Quaternion.FromToRotation(lower.position - shoulder, elbow - shoulder) * upper.rotation;
             lower.rotation = UnityEngine.Quaternion.FromToRotation(hand.position - lower.position, shoulder + axis * distance - lower.position) * lower.rotation;

@@ -63,7 +63,8 @@ public sealed class Impale : CrimsonState
 
 	public override void OnExit()
 	{
-		GetComponent<TemporalController>().HoldingImpale = false;
+		var temporal = GetComponent<TemporalController>();
+		if (temporal) temporal.HoldingImpale = false;
 		base.OnExit();
 	}
 }

@@ -264,7 +264,7 @@ public static class BloodFx
         var shape=ps.shape; shape.shapeType=ParticleSystemShapeType.Cone;shape.angle=thrown?6:(heavy?48:30);shape.radius=thrown?.06f:.12f;
         var size=ps.sizeOverLifetime; size.enabled=true;
         size.size=new ParticleSystem.MinMaxCurve(1,AnimationCurve.Linear(0,1,1,0));
-        var collision=ps.collision; collision.enabled=false;
+        var collision=ps.collision; collision.enabled=true;
         collision.type=ParticleSystemCollisionType.World;collision.collidesWith=RoR2.LayerIndex.world.mask;collision.lifetimeLoss=1;
         ps.GetComponent<ParticleSystemRenderer>().sharedMaterial=material;ps.Play();
         // 1.2 s outlasts the longest start lifetime of 0.85 s, so the burst has finished before

@@ -266,7 +266,7 @@ namespace Diavolo
             if (!body) return;
             if (bundle && body.skinIndex != skinUsed) RefreshActorSkin();
             RefreshVisibility();
-            if (Time.time >= nextItemHide && body.modelLocator && body.modelLocator.modelTransform)
+            if (diavolo && Time.time >= nextItemHide && body.modelLocator && body.modelLocator.modelTransform)
             {
                 nextItemHide = Time.time + .2f;
                 foreach (Renderer r in body.modelLocator.modelTransform.GetComponentsInChildren<Renderer>(true)) r.forceRenderingOff = true;

@@ -244,7 +244,7 @@ public sealed class DiavoloPresentation : MonoBehaviour
   // The skin check needs the bundle, because Create loads prefabs directly from it.
   if (!body) return; if(bundle && body.skinIndex!=skinUsed)RefreshActorSkin();
   RefreshVisibility();
-  if (Time.time >= nextItemHide && body.modelLocator && body.modelLocator.modelTransform)
+  if (diavolo && Time.time >= nextItemHide && body.modelLocator && body.modelLocator.modelTransform)
   {
    nextItemHide = Time.time + 0.2f;
    foreach (var renderer in body.modelLocator.modelTransform.GetComponentsInChildren<Renderer>(true)) renderer.forceRenderingOff = true;

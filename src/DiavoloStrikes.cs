@@ -111,13 +111,13 @@ namespace Diavolo
             if (!returned && fixedAge >= 0.08f / attackSpeedStat)
             {
                 returned = true; TemporalController control = GetComponent<TemporalController>();
-                control.HoldingImpale = false; control.BreakForAttack(TemporalAttack.Impale, AttackMoment.PreContact);
+                if (control) { control.HoldingImpale = false; control.BreakForAttack(TemporalAttack.Impale, AttackMoment.PreContact); }
                 if (NetworkServer.active) Physics.SyncTransforms();
             }
             if (!contacted && fixedAge >= 0.18f / attackSpeedStat)
             {
-                contacted = true; TemporalController control = GetComponent<TemporalController>(); control.HoldingImpale = false;
-                control.BreakForAttack(TemporalAttack.Impale, AttackMoment.Contact);
+                contacted = true; TemporalController control = GetComponent<TemporalController>(); if (control) control.HoldingImpale = false;
+                if (control) control.BreakForAttack(TemporalAttack.Impale, AttackMoment.Contact);
                 if (NetworkServer.active) { Physics.SyncTransforms(); Contact(); }
             }
             if (isAuthority && fixedAge >= holdDuration + (Charged ? 1.5f : 0.5f) / attackSpeedStat) outer.SetNextStateToMain();
@@ -182,7 +182,7 @@ namespace Diavolo
         }
         public override void OnExit()
         {
-            GetComponent<TemporalController>().HoldingImpale = false;
+            if (GetComponent<TemporalController>() is { } control) control.HoldingImpale = false;
             ReleaseLaunch();
             if (GetComponent<DiavoloPresentation>() is { } display) display.StopAttack();
             base.OnExit();

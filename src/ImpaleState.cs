@@ -79,8 +79,8 @@ namespace Diavolo
             {
                 returned = true;
                 var pre = GetComponent<TemporalController>();
-                pre.HoldingImpale = false;
-                pre.BreakForAttack(TemporalAttack.Impale, AttackMoment.PreContact);
+                if (pre) pre.HoldingImpale = false;
+                if (pre) pre.BreakForAttack(TemporalAttack.Impale, AttackMoment.PreContact);
                 // Pushes moved transforms into the physics scene so the server's casts that follow
                 // see bodies where their transforms now are.
                 if (NetworkServer.active)
@@ -91,9 +91,9 @@ namespace Diavolo
             {
                 contacted = true;
                 var controller = GetComponent<TemporalController>();
-                controller.HoldingImpale = false;
+                if (controller) controller.HoldingImpale = false;
                 // Raise on cast contact, not after enemy damage/VFX has run.
-                controller.BreakForAttack(TemporalAttack.Impale, AttackMoment.Contact);
+                if (controller) controller.BreakForAttack(TemporalAttack.Impale, AttackMoment.Contact);
                 // Only the server casts and deals damage; other peers just mark contact.
                 if (NetworkServer.active)
                 {
@@ -280,7 +280,8 @@ namespace Diavolo
         {
             // Clears the hold flag and releases any pinned target even when the state is cut short
             // before releaseAt.
-            GetComponent<TemporalController>().HoldingImpale = false;
+            var temporal = GetComponent<TemporalController>();
+            if (temporal) temporal.HoldingImpale = false;
             ReleaseLaunch();
             GetComponent<DiavoloPresentation>()?.StopAttack();
             base.OnExit();

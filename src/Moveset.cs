@@ -63,8 +63,8 @@ namespace Diavolo
         }
 
         /// <summary>
-        /// Clears the holding flag unconditionally, whether or not OnEnter set it.
+        /// Clears the holding flag whether or not OnEnter set it, on a body that has the controller.
         /// </summary>
-        public override void OnExit() { GetComponent<TemporalController>().HoldingImpale = false; base.OnExit(); }
+        public override void OnExit() { TemporalController tc = GetComponent<TemporalController>(); if (tc) tc.HoldingImpale = false; base.OnExit(); }
     }
 }

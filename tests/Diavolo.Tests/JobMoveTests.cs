@@ -115,6 +115,19 @@ namespace Diavolo.Tests
         }
 
         [Fact]
+        public void J7_AnImpaleRunsOnABodyWithoutTheErasureController()
+        {
+            Start();
+            var enemy = Enemy(0f, 8f);
+            UnityEngine.Object.DestroyImmediate(Player.GetComponent<TemporalController>());
+            Game.Button("skill2", true);
+            Game.Wait(0.1f);
+            Game.Button("skill2", false);
+            Assert.True(WaitFor(() => Lost(enemy) > 0f, 0.5f));
+            Assert.True(WaitFor(() => Machine(Player).state is EntityStates.Idle, 2f));
+        }
+
+        [Fact]
         public void J8_TimeSkipLandsAlongTheAimUsesAChargeAndHeals()
         {
             Start();

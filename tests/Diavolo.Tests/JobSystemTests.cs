@@ -127,6 +127,23 @@ namespace Diavolo.Tests
             Assert.Equal("chop", Player.GetComponent<DiavoloPresentation>().CurrentMove);
         }
 
+        [Fact]
+        public void J20_WithoutTheBundleTheStockModelStaysVisible()
+        {
+            var bundle = Path.Combine(AppContext.BaseDirectory, "diavoloassets");
+            var field = typeof(DiavoloPresentation).GetField("bundle", BindingFlags.NonPublic | BindingFlags.Static);
+            var loaded = field.GetValue(null);
+            File.Move(bundle, bundle + ".away");
+            try
+            {
+                field.SetValue(null, null);
+                Start();
+                Game.Wait(0.5f);
+                Assert.Contains(Player.modelLocator.modelTransform.GetComponentsInChildren<Renderer>(true), r => !r.forceRenderingOff);
+            }
+            finally { File.Move(bundle + ".away", bundle); field.SetValue(null, loaded); }
+        }
+
         static byte[] Png(int width, int height, byte[] rgba)
         {
             var raw = new MemoryStream();
