@@ -21,7 +21,7 @@ namespace Diavolo {
 
         internal static void Install() {
             Harmony harmony = new Harmony("local.diavolo.damage");
-            foreach (string target in new[] { "TakeDamageProcess" }) harmony.Patch(AccessTools.Method(typeof(HealthComponent), target, new[] { typeof(DamageInfo) }), prefix: new HarmonyMethod(typeof(CounterController), nameof(Intercept)));
+            harmony.Patch(AccessTools.Method(typeof(HealthComponent), "TakeDamageProcess", new[] { typeof(DamageInfo) }), prefix: new HarmonyMethod(typeof(CounterController), nameof(Intercept)));
             harmony.Patch(AccessTools.Method(typeof(HealthComponent), "TakeDamageProcess", new[] { typeof(DamageInfo) }), prefix: new HarmonyMethod(typeof(CounterController), nameof(Ambush)) { priority = Priority.Last }, postfix: new HarmonyMethod(typeof(CounterController), nameof(FinishAmbush)));
             foreach (MethodInfo method in typeof(HealthComponent).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)) {
                 ParameterInfo[] p = method.GetParameters();

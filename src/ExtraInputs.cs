@@ -87,16 +87,11 @@ public sealed class ExtraInputs : MonoBehaviour {
       GUI.Label(new Rect(r.x, r.y - 25f, 320f, 24f),
                 f >= 1 ? "IMPALE — FULLY CHARGED" : "IMPALE  " + Mathf.FloorToInt(f * 100) + "%");
     }
-    KeyCode epitaphKey = Plugin.EpitaphKey.Value, bloodKey = Plugin.BloodKey.Value,
-      cancelKey = Plugin.CancelKey.Value, barrageKey = Plugin.BarrageKey.Value,
-      counterKey = Plugin.CounterKey.Value, chopKey = Plugin.ChopKey.Value,
-      smashKey = Plugin.GroundSmashKey.Value, ultimateKey = Plugin.UltimateKey.Value,
-      blockKey = Plugin.BlockKey.Value, jumpKey = Plugin.JumpKey.Value;
     panelAnchor = FindPanelAnchor();
-    Draw(epitaph, epitaphKey, 0); Draw(blood, bloodKey, 1); Draw(barrage, barrageKey, 2);
-    Draw(counter, counterKey, 3); Draw(cancel, cancelKey, 5); Draw(chop, chopKey, 6);
-    Draw(smash, smashKey, 7); Draw(ultimate, ultimateKey, 8); Draw(block, blockKey, 9);
-    Draw(jump, jumpKey, 10);
+    Draw(epitaph, Plugin.EpitaphKey.Value, 0); Draw(blood, Plugin.BloodKey.Value, 1); Draw(barrage, Plugin.BarrageKey.Value, 2);
+    Draw(counter, Plugin.CounterKey.Value, 3); Draw(cancel, Plugin.CancelKey.Value, 5); Draw(chop, Plugin.ChopKey.Value, 6);
+    Draw(smash, Plugin.GroundSmashKey.Value, 7); Draw(ultimate, Plugin.UltimateKey.Value, 8); Draw(block, Plugin.BlockKey.Value, 9);
+    Draw(jump, Plugin.JumpKey.Value, 10);
     var temporal = GetComponent<TemporalController>();
     if (temporal && temporal.Erasing) GUI.Label(new Rect(panelAnchor.x, panelAnchor.y -
       340f * Mathf.Clamp(Screen.height / 1080f, .7f, 1.5f) - 26f, 420f, 25f),

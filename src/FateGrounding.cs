@@ -41,7 +41,7 @@ public static class FateGrounding {
       if (model) foreach (var info in model.baseRendererInfos) {
         if (!info.renderer) continue;
         var bounds = info.renderer.bounds;
-        if (bounds.size.y > .1f) lowest = Mathf.Min(lowest, info.renderer.bounds.min.y);
+        if (bounds.size.y > .1f) lowest = Mathf.Min(lowest, bounds.min.y);
       }
       if (!float.IsInfinity(lowest)) return body.transform.position.y - lowest;
     }

@@ -95,7 +95,7 @@ namespace Diavolo
                 DiavoloPresentation pr = GetComponent<DiavoloPresentation>();
                 if (pr) pr.SetGrabTarget(target);
                 // Sends message id 6 with the chosen body to every client.
-                new TemporalMessage(gameObject, (byte)6,
+                new TemporalMessage(gameObject, 6,
                     new List<FateMark> { new FateMark { Body = target } }).Send(NetworkDestination.Clients);
             }
         }

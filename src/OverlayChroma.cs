@@ -22,7 +22,7 @@ namespace Diavolo
         internal static void Clean(ref byte r, ref byte g, ref byte b, ref byte a)
         {
             if (a == 0) { r = g = b = 0; return; }     // PNG alpha: colour is undefined
-            int maxOther = Math.Max((int)r, b);
+            int maxOther = Math.Max(r, b);
             // Pixels where green does not lead are left as they are, and a lead of up to 5 keeps
             // alpha but still loses its extra green.
             int dominance = g - maxOther;

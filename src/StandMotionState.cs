@@ -65,9 +65,7 @@ namespace Diavolo
                 // The ray starts 2 above the feet and reaches 5, so ground up to 3 units below the
                 // feet is found.
                 Vector3 origin = characterBody.footPosition + Vector3.up * 2f;
-                Vector3 down = Vector3.down;
-                float distance = 5f;
-                if (Physics.Raycast(origin, down, out RaycastHit ground, distance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(origin, Vector3.down, out RaycastHit ground, 5f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {
                     GroundBreakFx.Send(ground.point, 7f);
                     DiavoloAudio.Impact(characterBody, "impact_ground");

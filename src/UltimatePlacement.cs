@@ -23,9 +23,8 @@ namespace Diavolo
             foot = hit.point + Vector3.up * 0.03f;
             root = foot + Vector3.up * offset;
             var sampleRadius = collider ? Mathf.Max(0.2f, Mathf.Min(collider.bounds.extents.x, collider.bounds.extents.z)) : Mathf.Max(0.3f, body.radius);
-            var capsuleBottom = sampleRadius;
             var capsuleHeight = Mathf.Max(sampleRadius * 2f, Height(body));
-            return !Physics.CheckCapsule(foot + Vector3.up * capsuleBottom,
+            return !Physics.CheckCapsule(foot + Vector3.up * sampleRadius,
                 foot + Vector3.up * (capsuleHeight - sampleRadius), sampleRadius * 0.94f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
         }
 
