@@ -365,20 +365,20 @@ namespace Diavolo
         {
             var closeDevice = device;
             device = IntPtr.Zero;
-            var p = prepared;
+            var wasPrepared = prepared;
             prepared = false;
             if (closeDevice != IntPtr.Zero)
             {
                 waveOutReset(closeDevice);
-                if (p) waveOutUnprepareHeader(closeDevice, header, HeaderSize);
+                if (wasPrepared) waveOutUnprepareHeader(closeDevice, header, HeaderSize);
                 waveOutClose(closeDevice);
             }
-            var mem = header;
+            var freeHeader = header;
             header = IntPtr.Zero;
-            var d = data;
+            var freeData = data;
             data = IntPtr.Zero;
-            if (mem != IntPtr.Zero) Marshal.FreeHGlobal(mem);
-            if (d != IntPtr.Zero) Marshal.FreeHGlobal(d);
+            if (freeHeader != IntPtr.Zero) Marshal.FreeHGlobal(freeHeader);
+            if (freeData != IntPtr.Zero) Marshal.FreeHGlobal(freeData);
         }
         void OnDestroy() { Cleanup(); }
         void OnApplicationQuit() { Cleanup(); }

@@ -43,11 +43,11 @@ public static class ExtraGamepad {
     previous = current;
     current = 0;
     // Publish the current user assignments before every early return.
-    int bi = 0;
+    int slot = 0;
     for (int bind = 0; bind < Plugin.GamepadMoves.Length; bind++)
-      if (bind != 4) bindings[bi++] = Plugin.GamepadMoves[bind].Value;
-    bindings[bi++] = Plugin.BlockPad.Value;
-    bindings[bi] = Plugin.JumpPad.Value;
+      if (bind != 4) bindings[slot++] = Plugin.GamepadMoves[bind].Value;
+    bindings[slot++] = Plugin.BlockPad.Value;
+    bindings[slot] = Plugin.JumpPad.Value;
     if (unavailable || !Plugin.GamepadEnabled.Value) return;
     try {
       State state;

@@ -78,9 +78,9 @@ namespace Diavolo
             if (!returned && fixedAge >= 0.08f / attackSpeedStat)
             {
                 returned = true;
-                var pre = GetComponent<TemporalController>();
-                if (pre) pre.HoldingImpale = false;
-                if (pre) pre.BreakForAttack(TemporalAttack.Impale, AttackMoment.PreContact);
+                var temporal = GetComponent<TemporalController>();
+                if (temporal) temporal.HoldingImpale = false;
+                if (temporal) temporal.BreakForAttack(TemporalAttack.Impale, AttackMoment.PreContact);
                 // Pushes moved transforms into the physics scene so the server's casts that follow
                 // see bodies where their transforms now are.
                 if (NetworkServer.active)
@@ -265,9 +265,9 @@ namespace Diavolo
                 launchTarget.characterMotor.velocity = launchVelocity;
             else
             {
-                var body = launchTarget.GetComponent<Rigidbody>();
-                if (body && !body.isKinematic)
-                    body.velocity = launchVelocity;
+                var rigid = launchTarget.GetComponent<Rigidbody>();
+                if (rigid && !rigid.isKinematic)
+                    rigid.velocity = launchVelocity;
             }
             // A charged hit that did not launch its target (it was grounded) crumples it.
             if (Charged && launchVelocity == Vector3.zero && launchTarget.healthComponent.alive)

@@ -24,9 +24,9 @@ namespace Diavolo
                 verts[i] = r;
                 verts[i + 10] = r * 0.8f + Vector3.up * (height * 0.72f);
             }
-            int top = 20, apex = 21;
+            int top = 20, centre = 21;
             verts[top] = Vector3.up * height;
-            verts[apex] = Vector3.zero;
+            verts[centre] = Vector3.zero;
             int t = 0;
             for (int i = 0; i < 10; i++)
             {
@@ -42,7 +42,7 @@ namespace Diavolo
                 tris[t++] = n + 10;
                 tris[t++] = i;
                 tris[t++] = n;
-                tris[t++] = apex;
+                tris[t++] = centre;
             }
             Mesh m = new Mesh
             {

@@ -37,7 +37,7 @@ namespace Diavolo {
             if (operation == 0) c.ApplyBegin();
             else if (operation == 1) c.ShowMarks(marks);
             else if (operation == 2) c.ApplyEnd();
-            else if (operation == 3 || operation == 4) { var r = owner.GetComponent<CounterController>(); if (r) r.ShowCounter(operation == 4); }
+            else if (operation == 3 || operation == 4) { var counter = owner.GetComponent<CounterController>(); if (counter) counter.ShowCounter(operation == 4); }
             else if (operation == 6 && marks.Count > 0) { var p = owner.GetComponent<DiavoloPresentation>(); if (p) p.SetGrabTarget(marks[0].Body); }
             else if (operation == 7) c.ShowDodge();
             else if (operation == 8 && marks.Count > 0) { var p = owner.GetComponent<DiavoloPresentation>(); if (p) p.ImpaleContact(marks[0].Body); }

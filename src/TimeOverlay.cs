@@ -78,10 +78,10 @@ namespace Diavolo
             var localOwner = false;
             foreach (var user in LocalUserManager.readOnlyLocalUsersList)
             {
-                var body2 = user.cachedBody;
-                if (!body2 || !body2.teamComponent || body2.teamComponent.teamIndex != body.teamComponent.teamIndex) continue;
+                var local = user.cachedBody;
+                if (!local || !local.teamComponent || local.teamComponent.teamIndex != body.teamComponent.teamIndex) continue;
                 localAlly = true;
-                if (body2 == body) localOwner = true;
+                if (local == body) localOwner = true;
             }
             if (!localAlly) return;
 

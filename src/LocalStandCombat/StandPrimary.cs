@@ -496,9 +496,9 @@ namespace LocalStandCombat
                 return;
             if (indicator == null)
             {
-                GameObject gem = LegacyResourcesAPI.Load<GameObject>("Prefabs/HuntressTrackingIndicator");
-                if (gem)
-                    indicator = new Indicator(gameObject, gem);
+                GameObject prefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/HuntressTrackingIndicator");
+                if (prefab)
+                    indicator = new Indicator(gameObject, prefab);
             }
             if (Time.time >= nextSearch)
             {
