@@ -26,7 +26,7 @@ public sealed class CrimsonUltimate:CrimsonState
         // Aiming straight up or down leaves no horizontal direction, so the body's facing is used
         // instead.
         if(forward.sqrMagnitude<.01f)forward=characterDirection.forward;
-        float distance=40;
+        float distance=UltimateAimRules.Range;
         // World geometry shortens the ray search, so enemies behind a wall on the aim line are
         // ignored.
         if(Physics.Raycast(aim,out var world,distance,LayerIndex.world.mask,QueryTriggerInteraction.Ignore))distance=world.distance;

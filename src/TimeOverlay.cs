@@ -45,7 +45,7 @@ namespace Diavolo
                     var frame = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                     if (frame.LoadImage(File.ReadAllBytes(path), false))
                     {
-                        // Key the green screen out, then drop the readable copy as before.
+                        // Key the green screen out, then drop the readable copy.
                         var pixels = frame.GetPixels32();
                         for (int i = 0; i < pixels.Length; i++)
                             OverlayChroma.Clean(ref pixels[i].r, ref pixels[i].g, ref pixels[i].b, ref pixels[i].a);

@@ -169,8 +169,8 @@ namespace LocalStandCombat
                 || !health.body.teamComponent || !body.teamComponent)
                 return false;
             TeamIndex team = health.body.teamComponent.teamIndex;
-            // Rejects the owner's own team, neutral, and the value -1.
-            if (team == body.teamComponent.teamIndex || team == TeamIndex.Neutral || (int)team == -1)
+            // Rejects the owner's own team, neutral, and none.
+            if (team == body.teamComponent.teamIndex || team == TeamIndex.Neutral || team == TeamIndex.None)
                 return false;
             Vector3 point = candidate.transform.position;
             // The target must also be within 25 units of the owner's core and not hidden behind
